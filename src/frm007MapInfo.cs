@@ -2734,7 +2734,7 @@ namespace mapUpdate
                 float rtnDlFileSize = 0;
                 // In the MultiWindows78 state any folder is accepted without a space check.
                 // Otherwise a failed check keeps the previous folder.
-                if (common.SDState != common._SDState.MultiWindows78)
+                if (common.SDState != common.eSdState.MultiWindows78)
                 {
                     // 空き容量チェック
                     if (ckFreeSpace(folderBrowserDialog1.SelectedPath, ref rtnDlFileSize))
@@ -4620,7 +4620,7 @@ namespace mapUpdate
             try
             {
                 // SD内の全ファイルを取得
-                var files = Directory.GetFiles(common.SdDrive, "*.*", SearchOption.AllDirectories);
+                var files = Directory.GetFiles(common.SdDrive, "*.*", System.IO.SearchOption.AllDirectories);
                 Dictionary<string, long> dic = new Dictionary<string, long>();
                 foreach (string fil in files)
                 {

@@ -2847,9 +2847,9 @@ namespace mapUpdate
                     // フォルダ存在確認(フォルダ消されていたら異常終了)
                     if (!common.IsReadyTheSDdrive())
                     {
-                        AppInfo info = AppInfo.GetInstance();
-                        info.Update();
-                        Api.ErrorInfo(common.Cid, info.ToString());
+                        AppInfo infoSd = AppInfo.GetInstance();
+                        infoSd.Update();
+                        Api.ErrorInfo(common.Cid, infoSd.ToString());
                         Invoke(setErrorDialogDelegate, "E008");
                         return resultStatus.Error;
                     }
