@@ -1438,7 +1438,7 @@ namespace mapUpdate
                     for (int cnt = 0; cnt < dlDoneFiles.Length - 1; cnt++)
                     {
                         dlDoneFiles[cnt] =
-                            dlDoneFiles[cnt].Substring(dlDoneFiles[cnt].LastIndexOf("\\") + 1);
+                            dlDoneFiles[cnt].Substring(dlDoneFiles[cnt].LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                         common.writeLog(common.ErrorLevel.Level3,
                             "ダウンロード除外：" + dlDoneFiles[cnt]);
                         dlFiles.Remove(dlDoneFiles[cnt]);
@@ -1807,7 +1807,7 @@ namespace mapUpdate
             {
                 // Only the file name is looked up in the XML.
                 string ckFile =
-                    pCkFilename.Substring(pCkFilename.LastIndexOf("\\") + 1);
+                    pCkFilename.Substring(pCkFilename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                 common.writeLog(common.ErrorLevel.Level3, "検証ファイル名：" + ckFile);
                 string md5CheckSumValue = getArcCheckSumValue(ckFile);
                 if (string.IsNullOrEmpty(md5CheckSumValue))
@@ -2226,7 +2226,7 @@ namespace mapUpdate
                 }
                 for (int cnt = 0; cnt < mapsChecksums.Count; cnt++)
                 {
-                    mapFilenames.Add(Path.Combine(pExtDir, mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText));
+                    mapFilenames.Add(pExtDir + "\\" + mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText);
                 }
 
                 if (common.Is7G)
@@ -2248,7 +2248,7 @@ namespace mapUpdate
 
                     for (int cnt = 0; cnt < mapsChecksums.Count; cnt++)
                     {
-                        mapFilenames.Add(Path.Combine(pExtDir, mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText));
+                        mapFilenames.Add(pExtDir + "\\" + mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText);
                     }
                 }
             }
@@ -2665,8 +2665,8 @@ namespace mapUpdate
                     }
 
                     // The card path is everything after the last backslash of the source, with '/'
-                    // turned into '\'. Extracted sources come from Path.Combine(extDir, name from
-                    // the XML), and XML names use '/', so the relative path survives:
+                    // turned into '\'. Extracted sources are extDir + '\' + the name from
+                    // the XML, and XML names use '/', so the relative path survives:
                     // ...\ext\MAPX\MAP/SUB/A.DAT becomes SdDrive + "MAP\SUB\A.DAT". A diff zip
                     // taken from the download folder keeps only its file name.
                     destFile = common.SdDrive + pUpdateFilenames[cnt].Substring(
