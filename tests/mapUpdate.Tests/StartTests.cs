@@ -1,0 +1,30 @@
+using System.IO;
+using Xunit;
+
+namespace mapUpdate.Tests
+{
+    /// <summary>起動・終了 (J1, J18)</summary>
+    [Collection("env")]
+    public class StartTests
+    {
+        readonly TestEnv env;
+        public StartTests(TestEnv env) { this.env = env; }
+
+        [Fact]
+        public void MainOpensScreen007WithoutCardAndEndClosesIt()
+        {
+            common.sum = "";
+            var f = Ui.Start(() => typeof(frm007MapInfo).Assembly.EntryPoint.Invoke(null, null));
+
+            Assert.Equal("地図更新ツール アドバンス(v" + common.CURRENT_VERSION + ") 007", f.Text);
+            Assert.True(Ui.Field<System.Windows.Forms.Label>(f, "lblSDInsertMsg").Visible);
+            Assert.True(Ui.Field<System.Windows.Forms.Button>(f, "btnSDReload").Visible);
+            // 起動時のバージョン確認でサーバの SUM が 7-Zip のパスワード元になる
+            Assert.Contains("<SUM>" + common.sum + "</SUM>", File.ReadAllText(Path.Combine(env.DataDir, "settings.xml")));
+            File.WriteAllText(common.FILE_PATH_MAP_INFO, "<MAP_INFO/>");
+
+            Ui.End(f);
+            Assert.False(File.Exists(common.FILE_PATH_MAP_INFO));
+        }
+    }
+}
