@@ -755,7 +755,7 @@ namespace mapUpdate
         /// </summary>
         /// <param name="errCd">エラーコード</param>
         /// <param name="screenId">画面ID</param>
-        /// <param name="flag">true：エラー情報も送信する</param>
+        /// <param name="flag">呼び出し元はすべて false</param>
         public static void serverErrorProc(string errCd, string screenId, bool flag)
         {
             writeLog(ErrorLevel.Level3, "サーバエラー処理 errCd:" + errCd);
@@ -782,14 +782,6 @@ namespace mapUpdate
                     dlg1Buttons dlg1 = new dlg1Buttons(strRep, "017");
                     dlg1.ShowDialog();
                     dlg1.Dispose();
-                }
-
-                if (flag)
-                {
-                    // エラー情報送信
-                    AppInfo appinfo = AppInfo.GetInstance();
-                    appinfo.Update(Trace);
-                    Api.ErrorInfo(Cid, appinfo.ToString());
                 }
             }
             catch (Exception e)
