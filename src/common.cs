@@ -342,6 +342,25 @@ namespace mapUpdate
         }
 
         /// <summary>
+        /// ブラウザでURLを開く
+        /// Windows は Process.Start(URL)（既定のブラウザ）。Mono（Linux）の Process.Start(URL) はブラウザを
+        /// 起動できず例外となるため、xdg-open にURLを渡す。
+        /// </summary>
+        /// <param name="url">URL</param>
+        public static void openBrowser(string url)
+        {
+            writeLog(ErrorLevel.Level3, "ブラウザ起動:" + url);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", url);
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+        }
+
+        /// <summary>
         /// バイト列のエンコード（キーを繰り返して XOR、キーが空なら複製）
         /// </summary>
         /// <param name="data">元データ</param>

@@ -38,7 +38,7 @@ namespace mapUpdate
             // ブラウザを開いて該当ページ表示
             linkLabel1.LinkVisited = true;
             // The browser opens the fixed address given here, not the label text.
-            System.Diagnostics.Process.Start("http://mapservice.example/");
+            common.openBrowser("http://mapservice.example/");
         }
 
         private void btnEnd_Click(object sender, EventArgs e)
