@@ -27,6 +27,9 @@ namespace mapUpdate
                 linkLabel1.LinkArea = new LinkArea(startIndex, linkLabel1.Text.Length - startIndex);
             else
                 linkLabel1.LinkArea = new LinkArea(0, 0);
+            // Mono の LinkLabel は上寄せ以外の配置では文字を描画しないため、Mono では上寄せにする
+            if (Type.GetType("Mono.Runtime") != null)
+                linkLabel1.TextAlign = System.Drawing.ContentAlignment.TopLeft;
         }
 
 
