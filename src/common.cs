@@ -253,7 +253,7 @@ namespace mapUpdate
         /// <param name="url">URL</param>
         /// <param name="json">送信JSON</param>
         /// <param name="param">クエリパラメータ（値はここでエンコードする）</param>
-        /// <returns>応答本文、接続不可・HTTPエラー時 "E001"、例外時 "E999"</returns>
+        /// <returns>応答本文、HTTPエラー時 "E001"、接続不可（要求本文の送信で例外）・その他の例外時 "E999"</returns>
         public static string PostRequest(string url, string json, List<KeyValuePair<string, string>> param)
         {
             writeLog(ErrorLevel.Level3, "POST応答取得 URL:" + url);
