@@ -3303,7 +3303,7 @@ namespace mapUpdate
         {
             common.writeLog(common.ErrorLevel.Level3, "操作手順クリック");
             lnkManual.LinkVisited = true;
-            System.Diagnostics.Process.Start("https://www.carmaker.example/navigation/map_update/instruction/");
+            common.openBrowser("https://www.carmaker.example/navigation/map_update/instruction/");
         }
 
         /// <summary>
@@ -3313,7 +3313,7 @@ namespace mapUpdate
         {
             common.writeLog(common.ErrorLevel.Level3, "仕様許諾クリック");
             lnkLicense.LinkVisited = true;
-            System.Diagnostics.Process.Start("https://www.carmaker.example/navigation/map_update/download/");
+            common.openBrowser("https://www.carmaker.example/navigation/map_update/download/");
         }
 
         /// <summary>

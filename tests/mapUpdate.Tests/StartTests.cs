@@ -26,5 +26,28 @@ namespace mapUpdate.Tests
             Ui.End(f);
             Assert.False(File.Exists(common.FILE_PATH_MAP_INFO));
         }
+
+        [Fact]
+        public void LinksReachTheBrowserWithTheirAddresses()
+        {
+            string log = Path.Combine(TestEnv.Root, "links.log");
+            System.Environment.SetEnvironmentVariable("MAPUPDATE_BROWSER_LOG", log);
+            var f = Ui.Start();
+            try
+            {
+                foreach (string name in new[] { "lnkManual", "lnkLicense" })
+                {
+                    var link = Ui.Field<System.Windows.Forms.LinkLabel>(f, name);
+                    var handler = typeof(frm007MapInfo).GetMethod(name + "_LinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    f.Invoke(new System.Action(() => handler.Invoke(f, new object[] { link, new System.Windows.Forms.LinkLabelLinkClickedEventArgs(link.Links[0]) })));
+                }
+                for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) System.Threading.Thread.Sleep(100);
+                Assert.Equal(new[] { "https://www.carmaker.example/navigation/map_update/instruction/", "https://www.carmaker.example/navigation/map_update/download/" }, File.ReadAllLines(log));
+            }
+            finally
+            {
+                Ui.End(f);
+            }
+        }
     }
 }
