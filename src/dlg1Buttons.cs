@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Security.Permissions;
 using System.Windows.Forms;
@@ -13,14 +14,6 @@ namespace mapUpdate
     /// </remarks>
     public partial class dlg1Buttons : Form
     {
-        // メッセージ表示幅の上限（これを超える行は折り返す）
-        private const int MSG_MAX_WIDTH = 440;
-        // 余白
-        private const int MARGIN = 20;
-        // ボタン最小サイズ
-        private const int BTN_MIN_WIDTH = 89;
-        private const int BTN_MIN_HEIGHT = 35;
-
         /// <summary>
         /// メッセージの配置（既定は中央）
         /// </summary>
@@ -55,7 +48,7 @@ namespace mapUpdate
         private void dlg_Load(object sender, EventArgs e)
         {
             // メッセージの長さに合わせて配置し、画面中央に表示する
-            layoutControls();
+            dlg2Buttons.layoutDialog(this, pnlMsg, lblMsg, new List<Button> { btnOK });
             CenterToScreen();
         }
 
@@ -71,37 +64,6 @@ namespace mapUpdate
             {
                 e.Cancel = true;
             }
-        }
-
-        /// <summary>
-        /// メッセージとボタンの配置（長文は折り返し、画面に収まらない分はスクロール）
-        /// </summary>
-        private void layoutControls()
-        {
-            // メッセージサイズ
-            Size textSize = TextRenderer.MeasureText(lblMsg.Text, lblMsg.Font,
-                new Size(MSG_MAX_WIDTH, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
-            textSize = new Size(textSize.Width + lblMsg.Padding.Horizontal + 4, textSize.Height + lblMsg.Padding.Vertical + 4);
-            lblMsg.Size = textSize;
-            lblMsg.Location = new Point(0, 0);
-
-            int maxPanelHeight = Math.Max(100, Screen.FromControl(this).WorkingArea.Height - 200);
-            int panelHeight = Math.Min(textSize.Height, maxPanelHeight);
-            int panelWidth = textSize.Width;
-            if (textSize.Height > panelHeight)
-            {
-                panelWidth += SystemInformation.VerticalScrollBarWidth;
-            }
-
-            // ボタンサイズ
-            Size btnText = TextRenderer.MeasureText(btnOK.Text, btnOK.Font);
-            btnOK.Size = new Size(Math.Max(BTN_MIN_WIDTH, btnText.Width + 24), Math.Max(BTN_MIN_HEIGHT, btnText.Height + 14));
-
-            int clientWidth = Math.Max(300, Math.Max(panelWidth, btnOK.Width) + MARGIN * 2);
-            pnlMsg.Bounds = new Rectangle((clientWidth - panelWidth) / 2, MARGIN, panelWidth, panelHeight);
-            int btnTop = pnlMsg.Bottom + MARGIN;
-            btnOK.Location = new Point((clientWidth - btnOK.Width) / 2, btnTop);
-            ClientSize = new Size(clientWidth, btnTop + btnOK.Height + MARGIN);
         }
 
         protected override CreateParams CreateParams // ちらつき防止

@@ -126,9 +126,24 @@ namespace mapUpdate
         }
 
         /// <summary>
-        /// メッセージとボタンの配置（長文は折り返し、画面に収まらない分はスクロール）
+        /// ボタンの並び（ボタン1、ボタン3、ボタン2：中断・いいえ側を右端にする）
         /// </summary>
         private void layoutControls()
+        {
+            List<Button> buttons = new List<Button>();
+            buttons.Add(btn1);
+            if (useBtn3)
+            {
+                buttons.Add(btn3);
+            }
+            buttons.Add(btn2);
+            layoutDialog(this, pnlMsg, lblMsg, buttons);
+        }
+
+        /// <summary>
+        /// メッセージとボタンの配置（長文は折り返し、画面に収まらない分はスクロール）。dlg1Buttons と共通
+        /// </summary>
+        internal static void layoutDialog(Form dlg, Panel pnlMsg, Label lblMsg, List<Button> buttons)
         {
             // メッセージサイズ
             Size textSize = TextRenderer.MeasureText(lblMsg.Text, lblMsg.Font,
@@ -137,22 +152,13 @@ namespace mapUpdate
             lblMsg.Size = textSize;
             lblMsg.Location = new Point(0, 0);
 
-            int maxPanelHeight = Math.Max(100, Screen.FromControl(this).WorkingArea.Height - 200);
+            int maxPanelHeight = Math.Max(100, Screen.FromControl(dlg).WorkingArea.Height - 200);
             int panelHeight = Math.Min(textSize.Height, maxPanelHeight);
             int panelWidth = textSize.Width;
             if (textSize.Height > panelHeight)
             {
                 panelWidth += SystemInformation.VerticalScrollBarWidth;
             }
-
-            // ボタンの並び（ボタン1、ボタン3、ボタン2：中断・いいえ側を右端にする）
-            List<Button> buttons = new List<Button>();
-            buttons.Add(btn1);
-            if (useBtn3)
-            {
-                buttons.Add(btn3);
-            }
-            buttons.Add(btn2);
 
             int buttonsWidth = 0;
             int buttonHeight = BTN_MIN_HEIGHT;
@@ -174,7 +180,7 @@ namespace mapUpdate
                 btn.Bounds = new Rectangle(x, btnTop, btn.Width, buttonHeight);
                 x += btn.Width + BTN_GAP;
             }
-            ClientSize = new Size(clientWidth, btnTop + buttonHeight + MARGIN);
+            dlg.ClientSize = new Size(clientWidth, btnTop + buttonHeight + MARGIN);
         }
 
         protected override CreateParams CreateParams // ちらつき防止
