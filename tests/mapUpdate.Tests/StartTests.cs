@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace mapUpdate.Tests
@@ -42,7 +43,8 @@ namespace mapUpdate.Tests
                     f.Invoke(new System.Action(() => handler.Invoke(f, new object[] { link, new System.Windows.Forms.LinkLabelLinkClickedEventArgs(link.Links[0]) })));
                 }
                 for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) System.Threading.Thread.Sleep(100);
-                Assert.Equal(new[] { "https://www.carmaker.example/navigation/map_update/instruction/", "https://www.carmaker.example/navigation/map_update/download/" }, File.ReadAllLines(log));
+                // xdg-open は非同期に動くため順は問わない
+                Assert.Equal(new[] { "https://www.carmaker.example/navigation/map_update/download/", "https://www.carmaker.example/navigation/map_update/instruction/" }, File.ReadAllLines(log).OrderBy(l => l));
             }
             finally
             {
