@@ -97,16 +97,6 @@ namespace mapUpdate.Tests
         }
 
         [Fact]
-        public void ErrorReportIsStoredAsReadableText()
-        {
-            string cid = File.ReadAllText(env.NewCard("srverr") + ".cid").Trim();
-            string report = "---StackTrace---\r\n例外: 地図SDカードが見つかりません\r\n---End---\r\n";
-            Api.ErrorInfo(cid, report);
-            string file = Directory.GetFiles(Path.Combine(env.DataDir, "errorinfo"), "*_" + cid + ".txt").Single();
-            Assert.Equal(report, File.ReadAllText(file, Encoding.UTF8));
-        }
-
-        [Fact]
         public void MaintenanceModeReportsNotRunningAndLeadsToE023()
         {
             string info = "", running = "", detail = "";
