@@ -2299,7 +2299,7 @@ namespace mapUpdate
                 {
                     // Every folder except the one for the target version is removed, and the
                     // progress file goes with it.
-                    if (dirMapVersions[i] != rtncid + "\\" + pUpdateVersion)
+                    if (System.IO.Path.GetFileName(dirMapVersions[i]) != pUpdateVersion)
                     {
                         common.writeLog(common.ErrorLevel.Level3, "フォルダ削除:" + dirMapVersions[i]);
                         Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(
