@@ -2110,11 +2110,12 @@ namespace mapUpdate
         {
             // Only exit code 0 is success. -1 comes from Kill in the cancel dialog and counts as a
             // stop; every other code is a failure.
+            // Mono では Kill (SIGKILL) の終了コードが -1 ではなく 137 (128+9) になるため、中止時はこれも中断とする
             if (procExtract.ExitCode == 0)
             {
                 threadStatus = win32Api.ResultStatus.Completed;
             }
-            else if (procExtract.ExitCode == -1)
+            else if (procExtract.ExitCode == -1 || (canceled && procExtract.ExitCode == 137))
             {
                 threadStatus = win32Api.ResultStatus.Stoped;
             }
