@@ -535,7 +535,8 @@ namespace mapUpdate
                 for (int i = 0; i < restoreFiles.Length; i++)
                 {
                     // コピー先ファイル
-                    string copyDestFile = common.SdDrive + restoreFiles[i].Replace(restoreDir + "\\", "");
+                    // 一覧のパスは正規化された完全パス (Mono では区切りが '/') なので、同じ形の復元ファイルフォルダを取り除く
+                    string copyDestFile = common.SdDrive + restoreFiles[i].Replace(new DirectoryInfo(restoreDir).FullName + Path.DirectorySeparatorChar, "");
 
                     // ログ
                     common.writeLog(common.ErrorLevel.Level3, "復元先ファイル:" + copyDestFile);
