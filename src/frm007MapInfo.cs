@@ -2614,8 +2614,10 @@ namespace mapUpdate
             }
             this.Hide();
             common.writeLog(common.ErrorLevel.Level3, "次画面へ遷移");
-            frmNext.Show();
+            // Mono では Show() の中で次画面の Shown (更新・復元) が終わるまで走り、戻った画面007の
+            // sdCK がここより先に来るため、表示の前に戻しておく
             IsDeviceCheckAvail = true;
+            frmNext.Show();
         }
 
         /// <summary>
