@@ -752,7 +752,20 @@ namespace mapUpdate
             // Kill ends 7-Zip with exit code -1, which procExtract_Exited maps to Stoped.
             // extractDownloadData then returns false without an error dialog. canceled is already
             // true, so thread 1 stops as well.
-            if (procExtract != null && !procExtract.HasExited) procExtract.Kill();
+            if (procExtract != null && !procExtract.HasExited)
+            {
+                try
+                {
+                    procExtract.Kill();
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // Mono では終了した 7-Zip が HasExited に現れるまで間があり、その間の Kill は失敗する (終了済みなので続ける)
+                    common.writeLog(common.ErrorLevel.Level1, ex.Message);
+                    common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
+                    common.Trace = ex.StackTrace;
+                }
+            }
 
             frm2 = new dlg2Buttons(messages.getMsg("W003"), "残す", "削除", "012");
             result = frm2.ShowDialog();
