@@ -2299,7 +2299,7 @@ namespace mapUpdate
                 {
                     // Every folder except the one for the target version is removed, and the
                     // progress file goes with it.
-                    if (dirMapVersions[i] != rtncid + "\\" + pUpdateVersion)
+                    if (System.IO.Path.GetFileName(dirMapVersions[i]) != pUpdateVersion)
                     {
                         common.writeLog(common.ErrorLevel.Level3, "フォルダ削除:" + dirMapVersions[i]);
                         Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(
@@ -2614,8 +2614,10 @@ namespace mapUpdate
             }
             this.Hide();
             common.writeLog(common.ErrorLevel.Level3, "次画面へ遷移");
-            frmNext.Show();
+            // Mono では Show() の中で次画面の Shown (更新・復元) が終わるまで走り、戻った画面007の
+            // sdCK がここより先に来るため、表示の前に戻しておく
             IsDeviceCheckAvail = true;
+            frmNext.Show();
         }
 
         /// <summary>
