@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace mapUpdate
@@ -8,8 +11,8 @@ namespace mapUpdate
     /// Win32 API ラッパー（シェル変更通知、進捗付きファイルコピー）
     /// </summary>
     /// <remarks>
-    /// Windows 以外（Mono）では shell32 / kernel32 が無いため、変更通知は登録せず 0 を返し、
-    /// コピーはマネージドコードで同じイベント・同じ結果を返す。
+    /// Windows 以外（Mono）では shell32 / kernel32 が無いため、変更通知はドライブ一覧を見るスタンドインが
+    /// WM_DEVICECHANGE を渡し、コピーはマネージドコードで同じイベント・同じ結果を返す。
     /// </remarks>
     public class win32Api
     {
@@ -170,14 +173,13 @@ namespace mapUpdate
         /// メディア挿入・取り外しのシェル変更通知を登録する
         /// </summary>
         /// <param name="hWnd">通知先ウィンドウハンドル</param>
-        /// <returns>登録ID（0 = 登録失敗、Windows 以外は常に 0）</returns>
+        /// <returns>登録ID（0 = 登録失敗）</returns>
         public static uint RegisterChangeNotify(IntPtr hWnd)
         {
             common.writeLog(common.ErrorLevel.Level3, "シェル変更通知登録");
             if (!isWindows())
             {
-                common.writeLog(common.ErrorLevel.Level3, "Windows以外のため変更通知登録なし");
-                return 0;
+                return watchDrives(hWnd);
             }
             try
             {
@@ -220,8 +222,18 @@ namespace mapUpdate
         public static void SHChangeNotifyUnregister(uint id)
         {
             common.writeLog(common.ErrorLevel.Level3, "シェル変更通知解除 ID:" + id);
-            if (id == 0 || !isWindows())
+            if (id == 0)
             {
+                return;
+            }
+            if (!isWindows())
+            {
+                System.Windows.Forms.Timer timer;
+                if (driveWatches.TryGetValue(id, out timer))
+                {
+                    timer.Dispose();
+                    driveWatches.Remove(id);
+                }
                 return;
             }
             try
@@ -234,6 +246,55 @@ namespace mapUpdate
                 common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
                 common.Trace = ex.StackTrace;
             }
+        }
+
+        /// <summary>変更通知スタンドインの監視（登録ID → タイマー）</summary>
+        private static readonly Dictionary<uint, System.Windows.Forms.Timer> driveWatches = new Dictionary<uint, System.Windows.Forms.Timer>();
+        /// <summary>変更通知スタンドインの最後の登録ID</summary>
+        private static uint lastWatchId = 0;
+
+        /// <summary>
+        /// 変更通知のスタンドイン（Windows 以外。Windows のデバイス通知の代わり）
+        /// </summary>
+        /// <remarks>
+        /// 登録時からドライブ一覧（common.sdInsertCK と同じ DriveInfo.GetDrives）を約1秒ごとに画面のスレッドで見て、
+        /// ドライブが増えたら DBT_DEVICEARRIVAL、減ったら DBT_DEVICEREMOVECOMPLETE の WM_DEVICECHANGE を
+        /// 登録したウィンドウの WndProc に渡す。Mono には PostMessage が無いため WndProc をリフレクションで呼ぶ。
+        /// </remarks>
+        /// <param name="hWnd">通知先ウィンドウハンドル</param>
+        /// <returns>登録ID</returns>
+        private static uint watchDrives(IntPtr hWnd)
+        {
+            uint id = ++lastWatchId;
+            List<string> drives = DriveInfo.GetDrives().Select(d => d.Name).ToList();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 1000;
+            timer.Tick += (sender, e) =>
+            {
+                List<string> now = DriveInfo.GetDrives().Select(d => d.Name).ToList();
+                bool arrived = now.Except(drives).Any();
+                bool removed = drives.Except(now).Any();
+                drives = now;
+                System.Windows.Forms.Control ctl = System.Windows.Forms.Control.FromHandle(hWnd);
+                if (ctl == null || ctl.IsDisposed)
+                {
+                    SHChangeNotifyUnregister(id);
+                    return;
+                }
+                if (!arrived && !removed)
+                {
+                    return;
+                }
+                common.writeLog(common.ErrorLevel.Level3, "ドライブ一覧変化 ID:" + id + (arrived ? " 追加" : " 削除"));
+                System.Windows.Forms.Message m = System.Windows.Forms.Message.Create(hWnd, (int)WM.WM_DEVICECHANGE,
+                    (IntPtr)(int)(arrived ? DBT.DBT_DEVICEARRIVAL : DBT.DBT_DEVICEREMOVECOMPLETE), IntPtr.Zero);
+                typeof(System.Windows.Forms.Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(ctl, new object[] { m });
+            };
+            driveWatches[id] = timer;
+            timer.Start();
+            common.writeLog(common.ErrorLevel.Level3, "変更通知登録ID:" + id + "（ドライブ一覧の監視）");
+            return id;
         }
 
         //--(5)-- 進捗付きファイルコピー -------------------------------------------------

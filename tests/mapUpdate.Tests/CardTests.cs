@@ -52,6 +52,25 @@ namespace mapUpdate.Tests
         }
 
         [Fact]
+        public void CardInsertedOrRemovedWhileScreenOpenIsNoticed()
+        {
+            var f = Ui.Start();
+            try
+            {
+                // ボタンを押さずに、挿入で地図情報が、取り外しで挿入メッセージが出る
+                env.Insert(env.NewCard("card11"), 'N');
+                Ui.Until(f, () => Ui.Field<Label>(f, "lblCmuVersion").Visible && Ui.Field<Label>(f, "lblCmuVersion").Text == "5.0~5.9");
+                env.Remove('N');
+                Ui.Until(f, () => Ui.Field<Label>(f, "lblSDInsertMsg").Visible);
+            }
+            finally
+            {
+                Finish(f);
+                env.Remove('N');
+            }
+        }
+
+        [Fact]
         public void UpdateWithoutCardShowsE002AndWithTwoCardsE003()
         {
             var f = Ui.Start();

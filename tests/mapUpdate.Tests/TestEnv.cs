@@ -204,6 +204,19 @@ namespace mapUpdate.Tests
             f.BeginInvoke(new Action(() => Field<Button>(f, name).PerformClick()));
         }
 
+        /// <summary>画面のスレッドで見た条件が成り立つまで待つ</summary>
+        public static void Until(Form f, Func<bool> cond, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            bool ok = false;
+            while (!ok && DateTime.Now < until)
+            {
+                f.Invoke(new Action(() => ok = cond()));
+                if (!ok) Thread.Sleep(100);
+            }
+            Assert.True(ok, "timeout; open: " + Open());
+        }
+
         /// <summary>画面のスレッドが手すきになるまで待つ</summary>
         public static void Idle(Form f)
         {
