@@ -427,14 +427,7 @@ namespace mapUpdate
                     common.writeLog(common.ErrorLevel.Level1, "ファイルコピー中止：" + src);
                     if (destOpened)
                     {
-                        try
-                        {
-                            File.Delete(dest);
-                        }
-                        catch (Exception exDel)
-                        {
-                            common.writeLog(common.ErrorLevel.Level1, exDel.Message);
-                        }
+                        deleteCopyDest(dest);
                     }
                     return ResultStatus.Stoped;
                 }
@@ -459,16 +452,25 @@ namespace mapUpdate
                 // 途中まで書いたコピー先を削除する
                 if (destOpened)
                 {
-                    try
-                    {
-                        File.Delete(dest);
-                    }
-                    catch (Exception exDel)
-                    {
-                        common.writeLog(common.ErrorLevel.Level1, exDel.Message);
-                    }
+                    deleteCopyDest(dest);
                 }
                 return ResultStatus.Failed;
+            }
+        }
+
+        /// <summary>
+        /// 途中まで書いたコピー先を削除する（失敗はログのみ）
+        /// </summary>
+        /// <param name="dest">コピー先</param>
+        private static void deleteCopyDest(string dest)
+        {
+            try
+            {
+                File.Delete(dest);
+            }
+            catch (Exception exDel)
+            {
+                common.writeLog(common.ErrorLevel.Level1, exDel.Message);
             }
         }
     }
