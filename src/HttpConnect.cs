@@ -207,7 +207,7 @@ namespace mapUpdate
             builder.Append("Content-Type: application/octet-stream\r\n");
             builder.Append("Content-Transfer-Encoding: binary\r\n\r\n");
             byte[] headBin = enc.GetBytes(builder.ToString());
-            var trailer = "\r\n--" + bound + "\r\n";
+            var trailer = "\r\n--" + bound + "--\r\n";
             byte[] trailerBin = enc.GetBytes(trailer);
             // The payload is compressed into memory first so the exact body length is known before
             // the request stream is opened.
@@ -215,7 +215,7 @@ namespace mapUpdate
             using (var outStream = new MemoryStream()) {
                 // leaveOpen is true so that Close flushes the final compressed block without
                 // disposing outStream. Length is only complete after that Close.
-                var deflate = new System.IO.Compression.DeflateStream(outStream, System.IO.Compression.CompressionMode.Compress, true);
+                var deflate = new System.IO.Compression.GZipStream(outStream, System.IO.Compression.CompressionMode.Compress, true);
                 deflate.Write(buffer, 0, buffer.Length);
                 deflate.Close();
                 outStream.Seek(0, SeekOrigin.Begin);

@@ -91,6 +91,8 @@ namespace mapUpdate
                     }
                 }
                 filePath = pSaveFileName;
+                // 前回のダウンロードの結果を開始できたものと見ない
+                iaResult = null;
 
                 // Makes up to RetryCount+1 attempts; for example, RetryCount 3 allows 4. Only an
                 // exception while starting the request causes a retry.
@@ -113,12 +115,14 @@ namespace mapUpdate
                         {
                             if (timeout)
                             {
+                                Exception ex = new WebException("ネットワーク異常を検知しました:on Download");
+                                // 中断で呼ばれるコールバックが取り消しとして重ねて知らせないように先に記録する
+                                common.ex = ex;
                                 var req = (HttpWebRequest)state;
                                 if (req != null)
                                     req.Abort();
                                 //clean
                                 closeProc();
-                                Exception ex = new WebException("ネットワーク異常を検知しました:on Download");
                                 compArgs = new AsyncCompletedEventArgs(ex, false, null);
                                 dlCompleted(this, compArgs);
                             }
@@ -141,7 +145,7 @@ namespace mapUpdate
                             t2 = DateTime.Now;
                             ts = t2 - t1;
 
-                            while (ts.Seconds < mapUpdate.Properties.Settings.Default.RetryInterval)
+                            while (ts.TotalSeconds < mapUpdate.Properties.Settings.Default.RetryInterval)
                             {
                                 if (common.flagAppExit)
                                 {
@@ -174,7 +178,7 @@ namespace mapUpdate
             {
                 HttpWebRequest wr = (HttpWebRequest)ar.AsyncState;
                 HttpWebResponse ws = (HttpWebResponse)wr.EndGetResponse(ar);
-                Stream fs = ws.GetResponseStream();
+                Stream fs = st = ws.GetResponseStream();
                 requestData = new FileStream(filePath,
                     FileMode.Create, FileAccess.Write);
                 buf = new byte[65536];  //collect size for some little size file
@@ -186,12 +190,14 @@ namespace mapUpdate
                 {
                     if (timeout)
                     {
+                        Exception ex = new WebException("ネットワーク異常を検知しました:on ResponseCallback");
+                        // 中断で呼ばれるコールバックが取り消しとして重ねて知らせないように先に記録する
+                        common.ex = ex;
                         var req = (HttpWebRequest)state;
                         if (req != null)
                             req.Abort();
                         //clean
                         closeProc();
-                        Exception ex = new WebException("ネットワーク異常を検知しました:on ResponseCallback");
                         compArgs = new AsyncCompletedEventArgs(ex, false, null);
                         dlCompleted(this, compArgs);
                     }
@@ -309,12 +315,14 @@ namespace mapUpdate
                     {
                         if (timeout)
                         {
+                            Exception ex2 = new WebException("ネットワーク異常を検知しました");
+                            // 中断で呼ばれるコールバックが取り消しとして重ねて知らせないように先に記録する
+                            common.ex = ex2;
                             var req = (HttpWebRequest)state;
                             if (req != null)
                                 req.Abort();
                             //clean
                             closeProc();
-                            Exception ex2 = new WebException("ネットワーク異常を検知しました");
                             compArgs = new AsyncCompletedEventArgs(ex2, false, null);
                             dlCompleted(this, compArgs);
                         }
@@ -361,6 +369,12 @@ namespace mapUpdate
                     common.writeLog(common.ErrorLevel.Level1, ex2.StackTrace);
                     common.Trace = (ex2.StackTrace);
                 }
+                // 取り消し以外の通信異常は後始末の後にエラーとして知らせる
+                if (ex.Status != WebExceptionStatus.RequestCanceled)
+                {
+                    compArgs = new AsyncCompletedEventArgs(ex, false, null);
+                    dlCompleted(this, compArgs);
+                }
             }
             catch (Exception ex)
             {
@@ -372,7 +386,10 @@ namespace mapUpdate
                 dlCompleted(this, compArgs);
 
                 //clean
-                st.Close();
+                if (st != null)
+                {
+                    st.Close();
+                }
                 closeProc();
                 try
                 {
