@@ -2563,6 +2563,7 @@ namespace mapUpdate
                     if (rtn != "0" && rtn != "E001-001")
                     {
                         // サーバエラーの場合
+                        IsDeviceCheckAvail = true;
                         return;
                     }
                 }
@@ -2590,6 +2591,7 @@ namespace mapUpdate
                 }
                 else
                 {
+                    IsDeviceCheckAvail = true;
                     return;
                 }
             }
@@ -2666,7 +2668,7 @@ namespace mapUpdate
                             updateMapVersionMonth = sRtn[6];
                             currentMapVersionMonth = sRtn[7];
                             updateMapAllVersion = sRtn[8];
-                            if (sRtn.Length >= 13)
+                            if (sRtn.Length >= 15)
                             {
                                 updateMapAllVersionYear = sRtn[9];
                                 updateDiffMapVer = sRtn[10];

@@ -491,8 +491,14 @@ namespace mapUpdate
 
             int totalFileNum;
             string downloadDir;
-            // Recomputed because thread 1 may not have run in this process.
+            // Recomputed because thread 1 may not have run in this process. An empty name means
+            // getDlFileCommon has already shown E999.
             dlNameCommon = getDlFileCommon(out totalFileNum, out downloadDir);
+            if (dlNameCommon == "")
+            {
+                canceled = true;
+                return;
+            }
             extractDir = downloadDir + "\\" + DIR_EXTRACT;
             // Files are read from a subfolder of ext named after dlNameCommon up to its first dot,
             // e.g. "MAPX.7z" gives ext\MAPX.
@@ -2048,17 +2054,18 @@ namespace mapUpdate
                 // afterwards.
                 threadStatus = win32Api.ResultStatus.Continue;
 
-                common.writeLog(common.ErrorLevel.Level3, "結合開始");
-                procExtract.Start();
-                // Asynchronous reading may only begin after Start.
-                procExtract.BeginOutputReadLine();
                 procExtract.EnableRaisingEvents = true;
                 // Exited is marshalled onto this form's UI thread, so procExtract_Exited only runs
                 // while that thread pumps messages. mainProc's DoEvents loop does the pumping. If
                 // the UI thread were blocked instead, threadStatus would stay Continue and the
-                // wait below would never end.
+                // wait below would never end. The handler is attached before Start, so a quick
+                // exit is not missed.
                 procExtract.SynchronizingObject = this;
                 procExtract.Exited += new EventHandler(procExtract_Exited);
+                common.writeLog(common.ErrorLevel.Level3, "結合開始");
+                procExtract.Start();
+                // Asynchronous reading may only begin after Start.
+                procExtract.BeginOutputReadLine();
                 while (threadStatus == win32Api.ResultStatus.Continue)
                 {
                     Application.DoEvents();
@@ -2732,6 +2739,7 @@ namespace mapUpdate
                             AppInfo info = AppInfo.GetInstance();
                             info.Update();
                             info.SetAddInfo("Copy Error: src[" + pUpdateFilename + "],dst[" + destFile + "]");
+                            Api.ErrorInfo(common.Cid, info.ToString());
                             Invoke(setErrorDialogDelegate, "E007");
                         }
                         else

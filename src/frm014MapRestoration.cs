@@ -162,10 +162,8 @@ namespace mapUpdate
                 //パーティション判定での例外発生時もこちらのチェックを行う
                 if (!Directory.Exists(common.SdDrive))
                 {
-                    string infoMsg = messages.getMsg("E008");
-                    dlg1Buttons tmpDlg = new dlg1Buttons(infoMsg, "017");
-                    tmpDlg.ShowDialog();
-                    tmpDlg.Dispose();
+                    // 作業スレッドのため画面のスレッドで表示する
+                    this.Invoke(new setErrorDelegate(showErrDlg), "E008");
                     return false;
                 }
 
@@ -774,6 +772,7 @@ namespace mapUpdate
                     // This gives 16 bytes, which become 32 uppercase hex characters once the
                     // dashes are removed. For example, "0A-1B-…" becomes "0A1B…".
                     byte[] bs = md5.ComputeHash(fs);
+                    md5.Dispose();
 
                     fs.Close();
 
@@ -887,7 +886,7 @@ namespace mapUpdate
 
             dlg1Buttons tmpDlg = new dlg1Buttons(resultMes, "017");
             tmpDlg.ShowDialog();
-            tmpDlg.Close();
+            tmpDlg.Dispose();
 
         }
 

@@ -247,7 +247,7 @@ namespace mapUpdate.ErrorInfo
         private void UpdateSdInfo(FileListInfo info, string path)
         {
             // The path is recorded before the existence check, so ToString treats the step as
-            // taken once this has run.
+            // taken once this has run, unless the folder is missing and Clear empties it again.
             info.FilePath = path;
             if (Directory.Exists(info.FilePath))
             {
@@ -264,7 +264,7 @@ namespace mapUpdate.ErrorInfo
                 }
             } else
             {
-                info = null;
+                info.Clear();
             }
         }
 

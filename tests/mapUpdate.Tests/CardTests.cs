@@ -55,11 +55,22 @@ namespace mapUpdate.Tests
         public void CardInsertedOrRemovedWhileScreenOpenIsNoticed()
         {
             var f = Ui.Start();
+            string card = env.NewCard("card11"), temp = null;
             try
             {
                 // ボタンを押さずに、挿入で地図情報が、取り外しで挿入メッセージが出る
-                env.Insert(env.NewCard("card11"), 'N');
+                env.Insert(card, 'N');
                 Ui.Until(f, () => Ui.Field<Label>(f, "lblCmuVersion").Visible && Ui.Field<Label>(f, "lblCmuVersion").Text == "5.0~5.9");
+                temp = f.getTempCidDir(env.TempDir);
+                env.Remove('N');
+                Ui.Until(f, () => Ui.Field<Label>(f, "lblSDInsertMsg").Visible);
+
+                // 書き込み中の記録があってもバックアップも展開データも無いカード: 確認なしで表示され、取り外しもわかる
+                progFile.UpdateState(Upd.Cid(card), "2", env.TempDir);
+                Directory.CreateDirectory(temp);
+                File.WriteAllText(Path.Combine(temp, "updateInfo.csv"), "5.0~5.9,KWI240401000001,KWI250401000001,2025,2024,");
+                env.Insert(card, 'N');
+                Ui.Until(f, () => Ui.Field<Label>(f, "lblCmuVersion").Visible);
                 env.Remove('N');
                 Ui.Until(f, () => Ui.Field<Label>(f, "lblSDInsertMsg").Visible);
             }
@@ -67,6 +78,8 @@ namespace mapUpdate.Tests
             {
                 Finish(f);
                 env.Remove('N');
+                progFile.deleteState(Upd.Cid(card));
+                if (temp != null && Directory.Exists(temp)) Directory.Delete(temp, true);
             }
         }
 

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace mapUpdate.Tests
@@ -21,6 +24,16 @@ namespace mapUpdate.Tests
                 string temp = f.getTempCidDir(env.TempDir);
                 Upd.AlterFirstWrittenFile(Upd.Begin(f), card);
                 Ui.Answer("データの検証に失敗しました", "OK");
+                // 復元の前にカードを抜く: E008 は画面のスレッドで示されて画面007へ戻り、挿し直すと復元を選べる
+                env.Remove('R');
+                Ui.Answer("更新を再実行するか、バックアップから復元してください", "復元");
+                Form e008 = Ui.Dialog(messages.getMsg("E008"));
+                bool onUiThread = false;
+                e008.Invoke(new Action(() => onUiThread = Thread.CurrentThread == Ui.UiThread));
+                Assert.True(onUiThread);
+                Ui.Answer(messages.getMsg("E008"), "OK");
+                Upd.Back();
+                env.Insert(card, 'R');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "復元");
                 AssertRestored(f, card, before, temp);
             }

@@ -78,6 +78,8 @@ namespace mapUpdate.Tests
         {
             if (File.ReadAllText("/proc/mounts").Contains(" " + mnt + " ")) Run("umount", mnt);
             if (File.Exists(mnt + ".cid")) File.Delete(mnt + ".cid");
+            // 抜いたカードのドライブのルートは無くなる
+            if (Directory.Exists(mnt)) Directory.Delete(mnt);
         }
 
         /// <summary>試験自身の呼び出しで、サーバのユーザ記録に更新期限を与える</summary>
