@@ -2385,10 +2385,8 @@ namespace mapUpdate
                 // A missing card stops the update with E008 before anything is erased.
                 if (!Directory.Exists(common.SdDrive))
                 {
-                    string msg = messages.getMsg("E008");
-                    dlg1Buttons form = new dlg1Buttons(msg, "017");
-                    form.ShowDialog();
-                    form.Dispose();
+                    // 作業スレッドのため画面のスレッドで表示する
+                    Invoke(new setErrorDelegate(showErrDlg), "E008");
                     return false;
                 }
 

@@ -149,6 +149,12 @@ namespace mapUpdate.Tests
             {
                 Upd.AlterFirstWrittenFile(Upd.Begin(f), card);
                 Ui.Answer("データの検証に失敗しました", "OK");
+                // 再実行の前にカードを抜く: E008 は画面のスレッドで示されて画面007へ戻り、挿し直すと再実行を選べる
+                env.Remove('Y');
+                Ui.Answer("更新を再実行するか、バックアップから復元してください", "再実行");
+                RestoreTests.AssertE008OnScreenThread();
+                Upd.Back();
+                env.Insert(card, 'Y');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "再実行");
                 Ui.Answer("地図更新が完了しました", "OK");
                 Upd.Back();
