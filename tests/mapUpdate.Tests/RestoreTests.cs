@@ -1,7 +1,4 @@
-using System;
 using System.IO;
-using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace mapUpdate.Tests
@@ -27,7 +24,7 @@ namespace mapUpdate.Tests
                 // 復元の前にカードを抜く: E008 は画面のスレッドで示されて画面007へ戻り、挿し直すと復元を選べる
                 env.Remove('R');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "復元");
-                AssertE008OnScreenThread();
+                Upd.AssertE008OnScreenThread();
                 Upd.Back();
                 env.Insert(card, 'R');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "復元");
@@ -53,16 +50,6 @@ namespace mapUpdate.Tests
                 AssertRestored(f, card, before, temp);
             }
             finally { Upd.Done(env, f, 'S'); TestEnv.Run("umount", disk); }
-        }
-
-        /// <summary>作業スレッドが見つけたカードなし (E008) は画面のスレッドのダイアログで示される。OK で閉じる</summary>
-        internal static void AssertE008OnScreenThread()
-        {
-            Form e008 = Ui.Dialog(messages.getMsg("E008"));
-            bool onUiThread = false;
-            e008.Invoke(new Action(() => onUiThread = Thread.CurrentThread == Ui.UiThread));
-            Assert.True(onUiThread);
-            Ui.Answer(messages.getMsg("E008"), "OK");
         }
 
         /// <summary>画面014が最後まで進んで画面007へ戻り、カードは更新前のファイルだけを持ち、一時フォルダと進捗記録は消え、古い版が表示される</summary>

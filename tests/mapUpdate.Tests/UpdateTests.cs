@@ -152,7 +152,7 @@ namespace mapUpdate.Tests
                 // 再実行の前にカードを抜く: E008 は画面のスレッドで示されて画面007へ戻り、挿し直すと再実行を選べる
                 env.Remove('Y');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "再実行");
-                RestoreTests.AssertE008OnScreenThread();
+                Upd.AssertE008OnScreenThread();
                 Upd.Back();
                 env.Insert(card, 'Y');
                 Ui.Answer("更新を再実行するか、バックアップから復元してください", "再実行");
@@ -297,6 +297,16 @@ namespace mapUpdate.Tests
             for (int i = 0; i < 600 && (Ui.Open().Contains("frm010MapUpdate[") || Ui.Open().Contains("frm014MapRestoration[")); i++)
                 Thread.Sleep(100);
             Ui.Idle(f);
+        }
+
+        /// <summary>作業スレッドが見つけたカードなし (E008) は画面のスレッドのダイアログで示される。OK で閉じる</summary>
+        public static void AssertE008OnScreenThread()
+        {
+            Form e008 = Ui.Dialog(messages.getMsg("E008"));
+            bool onUiThread = false;
+            e008.Invoke(new Action(() => onUiThread = Thread.CurrentThread == Ui.UiThread));
+            Assert.True(onUiThread);
+            Ui.Answer(messages.getMsg("E008"), "OK");
         }
 
         /// <summary>終了して起動し直す</summary>
