@@ -757,16 +757,21 @@ namespace mapUpdate
 
             // Kill ends 7-Zip with exit code -1, which procExtract_Exited maps to Stoped.
             // extractDownloadData then returns false without an error dialog. canceled is already
-            // true, so thread 1 stops as well.
-            if (procExtract != null && !procExtract.HasExited)
+            // true, so thread 1 stops as well. A 7-Zip not yet started is stopped by
+            // extractDownloadData right after its Start.
+            if (procExtract != null)
             {
                 try
                 {
-                    procExtract.Kill();
+                    if (!procExtract.HasExited)
+                    {
+                        procExtract.Kill();
+                    }
                 }
-                catch (System.ComponentModel.Win32Exception ex)
+                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
                 {
                     // Mono では終了した 7-Zip が HasExited に現れるまで間があり、その間の Kill は失敗する (終了済みなので続ける)
+                    // 開始前の 7-Zip では HasExited が InvalidOperationException になる (開始後に結合処理が止める)
                     common.writeLog(common.ErrorLevel.Level1, ex.Message);
                     common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
                     common.Trace = ex.StackTrace;
@@ -2066,6 +2071,11 @@ namespace mapUpdate
                 procExtract.Start();
                 // Asynchronous reading may only begin after Start.
                 procExtract.BeginOutputReadLine();
+                // 開始の直前に中止されると中止処理では止められないため、ここで止める
+                if (canceled && !procExtract.HasExited)
+                {
+                    procExtract.Kill();
+                }
                 while (threadStatus == win32Api.ResultStatus.Continue)
                 {
                     Application.DoEvents();
