@@ -6,7 +6,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>SDカードの検出と画面007の地図情報 (issue 4)</summary>
+    /// <summary>SDカードの検出と画面007の地図情報</summary>
     [Collection("env")]
     public class CardTests
     {

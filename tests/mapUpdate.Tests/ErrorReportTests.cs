@@ -4,7 +4,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>エラー情報の送信 (issue 8)</summary>
+    /// <summary>エラー情報の送信</summary>
     [Collection("env")]
     public class ErrorReportTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>バックアップからの復元: 画面014 (issue 6)</summary>
+    /// <summary>バックアップからの復元: 画面014</summary>
     [Collection("env")]
     public class RestoreTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>ライセンス確認の後ろの 7G の規則 (issue 7): 更新対象、年度行、差分ZIPの連鎖、カードへの書き込みと削除</summary>
+    /// <summary>ライセンス確認の後ろの 7G の規則: 更新対象、年度行、差分ZIPの連鎖、カードへの書き込みと削除</summary>
     [Collection("env")]
     public class SevenGRuleTests
     {

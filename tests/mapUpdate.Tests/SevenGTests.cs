@@ -8,7 +8,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>7G カード: ライセンスの拒否、サーバメンテナンス中の画面018 (issue 7)</summary>
+    /// <summary>7G カード: ライセンスの拒否、サーバメンテナンス中の画面018</summary>
     [Collection("env")]
     public class SevenGTests
     {

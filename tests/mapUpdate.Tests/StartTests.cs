@@ -4,7 +4,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>起動・終了 (J1, J18)</summary>
+    /// <summary>起動・終了</summary>
     [Collection("env")]
     public class StartTests
     {

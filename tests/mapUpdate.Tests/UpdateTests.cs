@@ -8,7 +8,7 @@ using Xunit;
 
 namespace mapUpdate.Tests
 {
-    /// <summary>画面010の地図更新: 更新、再更新、中止、再開、再実行、一時フォルダ (issue 5)</summary>
+    /// <summary>画面010の地図更新: 更新、再更新、中止、再開、再実行、一時フォルダ</summary>
     [Collection("env")]
     public class UpdateTests
     {
