@@ -14,7 +14,6 @@ using Microsoft.VisualBasic.FileIO;
 using System.Security.Cryptography;
 using mapUpdate.ErrorInfo;
 using Newtonsoft.Json;
-using mapUpdate.Model;
 using mapUpdate.Util;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;

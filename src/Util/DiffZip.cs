@@ -33,10 +33,3 @@ namespace mapUpdate.Util
         public bool isDownload { get; set; }
     }
 }
-
-namespace mapUpdate.Model
-{
-    // frm010MapUpdate.cs が using mapUpdate.Model; で参照する名前空間。
-    // 必要な型は無い（DiffZip は mapUpdate.Util のみ：両方に置くと CS0104 になる）。
-    // 同じコンパイル内では空の名前空間宣言で名前空間が存在するため、宣言のみとする。
-}
