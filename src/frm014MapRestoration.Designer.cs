@@ -109,7 +109,7 @@ namespace mapUpdate
             this.Name = "frm014MapRestoration";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "frmMapRestoration";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frm014MapUpdate_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frm014MapRestoration_FormClosing);
             this.Shown += new System.EventHandler(this.frm014MapRestoration_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();

@@ -82,7 +82,7 @@ namespace mapUpdate
         }
 
         // 1:フォーム終了時
-        private void frm014MapUpdate_FormClosing(object sender, FormClosingEventArgs e)
+        private void frm014MapRestoration_FormClosing(object sender, FormClosingEventArgs e)
         {
             CloseReason closeReason = e.CloseReason;
 
@@ -133,7 +133,7 @@ namespace mapUpdate
             common.writeLog(common.ErrorLevel.Level3, "SDデータ削除");
 
             //======START 変数定義 ======
-            bool IsOldImageFile = false;
+            bool deleteResult = false;
             bool result = true;
             string resSDInfo = "";
             int formatResult = 0;
@@ -184,8 +184,8 @@ namespace mapUpdate
                 if (common.Is7G)
                 {
                     
-                    IsOldImageFile = deleteSDData7G();
-                    if(IsOldImageFile == false)
+                    deleteResult = deleteSDData7G();
+                    if(deleteResult == false)
                     {
                         throw new Exception();
                     }
@@ -221,16 +221,16 @@ namespace mapUpdate
                 // The error code is picked by checking the state in this order: no card, wrong
                 // partition count, format failure, otherwise E999. Invoke is used because this
                 // runs on the worker thread.
-                setErrorDelegate errless = showErrDlg;
+                setErrorDelegate errDelegate = showErrDlg;
                 if (!Directory.Exists(common.SdDrive))
                 {
                     // SDカードなし
-                    this.Invoke(errless, "E008");
+                    this.Invoke(errDelegate, "E008");
                 }
                 else if(result == false)
                 {
                     // パーティションが規定外
-                    this.Invoke(errless, "E014");
+                    this.Invoke(errDelegate, "E014");
                 }
                 else if(formatResult != 0)
                 {
@@ -246,12 +246,12 @@ namespace mapUpdate
                     }
 
                     // フォーマットエラー
-                    this.Invoke(errless, "E016");
+                    this.Invoke(errDelegate, "E016");
                 }
                 else
                 {
                     // 予期せぬエラー
-                    this.Invoke(errless, "E999");
+                    this.Invoke(errDelegate, "E999");
                 }
                 return false;
             }
@@ -310,8 +310,7 @@ namespace mapUpdate
 
 
                 // 削除対象リストの分だけ繰り返し
-                var keys = deleteTargetList.Keys;
-                foreach (string deleteTarget in keys)
+                foreach (string deleteTarget in deleteTargetList.Keys)
                 {
                     // 削除対象ディレクトリ/ファイル
                     // この時点でのフォルダ/ファイルは全て削除対象
@@ -333,11 +332,11 @@ namespace mapUpdate
                         foreach (string deleteFile in deleteFileList)
                         {
                             // ファイル名を取得する
-                            string[] deleteFileName = deleteFile.Split('\t');
+                            string[] deleteFileInfo = deleteFile.Split(FileUtil.Delimiter);
                             try
                             {
                                 // ファイル名を取得
-                                string fileName = Path.GetFileName(deleteFileName[0]);
+                                string fileName = Path.GetFileName(deleteFileInfo[0]);
 
                                 // NOW_DATAファイルなら削除しない
                                 // m7g.lcfファイルなら削除しない
@@ -350,7 +349,7 @@ namespace mapUpdate
                                 }
 
                                 // 削除する
-                                File.Delete(deleteFileName[0]);
+                                File.Delete(deleteFileInfo[0]);
                             }
                             catch (Exception)
                             {
@@ -516,8 +515,7 @@ namespace mapUpdate
                 foreach (string restoreFileName in restoreFileList)
                 {
                     // ファイル名一覧取得
-                    string[] fileNames = restoreFileName.Split(FileUtil.Delimiter);
-                    restoreFileArray.Add(fileNames[0]);
+                    restoreFileArray.Add(restoreFileName.Split(FileUtil.Delimiter)[0]);
                 }
 
                 string[] restoreFiles = restoreFileArray.ToArray();
