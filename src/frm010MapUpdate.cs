@@ -206,9 +206,9 @@ namespace mapUpdate
             if (common.ckMapInfoXml("010"))
             {
                 // The saved state decides where a retry resumes.
-                string cmuName = null;
-                string version = null;
-                common._progState state = common.getProgState(ref cmuName, ref version);
+                string savedState = null;
+                string saveDir = null;
+                common._progState state = common.getProgState(ref savedState, ref saveDir);
 
                 if (!isRetry)
                 {
@@ -266,9 +266,9 @@ namespace mapUpdate
         /// </summary>
         private void mainProc()
         {
-            string cmuName = "";
-            string version = "";
-            interrupState = common.getProgState(ref cmuName, ref version);
+            string savedState = "";
+            string saveDir = "";
+            interrupState = common.getProgState(ref savedState, ref saveDir);
             AppInfo info = AppInfo.GetInstance();
             info.UpdateDriveInfoPre();
             // State Update means an earlier run had started writing the card. Nothing is
@@ -805,10 +805,10 @@ namespace mapUpdate
 
             // バックアップフォルダが存在するか確認する
             dlg2Buttons dlg;
-            string cmuName = "";
-            string version = "";
-            common._progState state = common.getProgState(ref cmuName, ref version);
-            string tmpCidPath = frmPrev.getTempCidDir(version);
+            string savedState = "";
+            string saveDir = "";
+            common._progState state = common.getProgState(ref savedState, ref saveDir);
+            string tmpCidPath = frmPrev.getTempCidDir(saveDir);
             string backFilePath = Path.Combine(Path.Combine(tmpCidPath,frmPrev.getUpdateMapVersion()),frmPrev.getCurrentMapVersion());
             // The wording, and the flag passed to the dialog, depend on whether a backup exists at
             // this path.
@@ -929,16 +929,16 @@ namespace mapUpdate
                     // バックアップ対象がバックアップフォルダ以下に存在する場合は
                     // バックアップ対象から除外する
                     int backupListCount = 0;
-                    List<string> backupFoldersInfo = new List<string>();
-                    List<string> backupFolders =
+                    List<string> backupFiles = new List<string>();
+                    List<string> backupFilesInfo =
                         FileUtil.GetAllFilesInfo(pBackupDir
                         , ref backupListCount, FileUtil.ListCountMax, false);
-                    foreach (string backupFolder in backupFolders)
+                    foreach (string item in backupFilesInfo)
                     {
-                        string[] fileInfo = backupFolder.Split(FileUtil.Delimiter);
-                        backupFoldersInfo.Add(fileInfo[0]);
+                        string[] fileInfo = item.Split(FileUtil.Delimiter);
+                        backupFiles.Add(fileInfo[0]);
                     }
-                    backupFoldersInfo.Sort(CompareByMapFileName);
+                    backupFiles.Sort(CompareByMapFileName);
 
                     // Files already in the backup folder are dropped from the list, except the
                     // last one in sorted order. Copies run in that same order
@@ -946,12 +946,12 @@ namespace mapUpdate
                     // have left half-written, and it is copied again. For example, with 10 files
                     // found, the first 9 are skipped and the 10th is recopied along with every
                     // file not yet present.
-                    for (int loopCnt = 0; loopCnt < backupFoldersInfo.Count - 1; loopCnt++)
+                    for (int loopCnt = 0; loopCnt < backupFiles.Count - 1; loopCnt++)
                     {
                         // Maps a backup path back to its card path, e.g. backupDir\MAP\A.DAT
                         // becomes SdDrive + "MAP\A.DAT", so it matches an entry of systemFiles.
                         string removeItem = common.SdDrive +
-                            backupFoldersInfo[loopCnt].Replace(pBackupDir + "\\", "");
+                            backupFiles[loopCnt].Replace(pBackupDir + "\\", "");
                         common.writeLog(common.ErrorLevel.Level3,
                             "バックアップ除外:" + removeItem);
                         systemFiles.Remove(removeItem);
@@ -1290,7 +1290,6 @@ namespace mapUpdate
                 string updateMapVer = frmPrev.getUpdateMapVersion();
                 string xmlPath = "CMU[@range='" + selectedCMU +
                     "']/YEAR[@yyyy='" + updateMapVerYear + "']";
-                string updateMapVerMonth = frmPrev.getUpdateMapVersionMonth();
             
                 XmlNode mapNode = null;
                 if (common.Is7G)
@@ -1387,12 +1386,12 @@ namespace mapUpdate
                 common.writeLog(common.ErrorLevel.Level3, "分割数:" + pTotalFileNum.ToString());
 
                 // ダウンロード先ディレクトリ
-                string dlCMU = "";
-                string dlVersion = "";
-                common._progState state = common.getProgState(ref dlCMU, ref dlVersion);
-                // The folder is the temp CID folder for the version stored in the progress record,
-                // then the update version.
-                pDownloadDir = frmPrev.getTempCidDir(dlVersion) + "\\" + frmPrev.getUpdateMapVersion();
+                string savedState = "";
+                string saveDir = "";
+                common.getProgState(ref savedState, ref saveDir);
+                // The folder is the temp CID folder under the save folder stored in the progress
+                // record, then the update version.
+                pDownloadDir = frmPrev.getTempCidDir(saveDir) + "\\" + frmPrev.getUpdateMapVersion();
 
                 return dlNameCommon;
             }
@@ -1494,8 +1493,7 @@ namespace mapUpdate
             {
                 // ダウンロードファイルリスト取得
                 List<string> dlFiles = new List<string>();
-                var keys = dicDiffZip.Keys;
-                foreach (var key in keys)
+                foreach (var key in dicDiffZip.Keys)
                 {
                     DiffZip diff = dicDiffZip[key];
                     // Entries are "Path/Name", relative to the CMU folder of the download URL.
@@ -1890,7 +1888,7 @@ namespace mapUpdate
                        "']/YEAR[@yyyy='" + updateMapVerYear + "']";
                 }
                 XmlNode mapNode = doc.DocumentElement.SelectSingleNode(xmlPath);
-                XmlNodeList backupCheckSums = null;
+                XmlNodeList archiveCheckSums = null;
                 if (common.Is7G)
                 {
                     if (common.Is7GK)
@@ -1919,22 +1917,22 @@ namespace mapUpdate
                     }
                     else
                     {
-                        backupCheckSums = MapInfoXml.getMapNode7G(common.MiXml,
+                        archiveCheckSums = MapInfoXml.getMapNode7G(common.MiXml,
                                         selectedCMU,
                                         frmPrev.getUpdateMapVersion()).SelectNodes(common.TAG_ARCHIVE_CHECK_SUM[common.TagIndex]);
                     }
                 }
                 else
                 {
-                    backupCheckSums =
+                    archiveCheckSums =
                    frmPrev.getLatestMapNode(mapNode).SelectNodes(common.TAG_ARCHIVE_CHECK_SUM[common.TagIndex]);
                 }
-                for (int cnt = 0; cnt < backupCheckSums.Count; cnt++)
+                for (int cnt = 0; cnt < archiveCheckSums.Count; cnt++)
                 {
-                    if (backupCheckSums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText == pFilename)
+                    if (archiveCheckSums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText == pFilename)
                     {
                         string archiveValue =
-                            backupCheckSums[cnt].SelectSingleNode(common.TAG_CHECK_SUM_VALUE[common.TagIndex]).InnerText;
+                            archiveCheckSums[cnt].SelectSingleNode(common.TAG_CHECK_SUM_VALUE[common.TagIndex]).InnerText;
                         common.writeLog(common.ErrorLevel.Level3, "Filename:" + pFilename + ",  CHECK_SUM_VALUE:" + archiveValue);
                         return archiveValue;
                     }
@@ -2382,13 +2380,13 @@ namespace mapUpdate
                     isPartition =
                     common.isMapSdPartition(common.SdDrive.Substring(0, 2), common.Pid);
                 }
-                catch (Exception exr2)
+                catch (Exception ex)
                 {
-                    common.writeLog(common.ErrorLevel.Level1, exr2.Message);
-                    common.writeLog(common.ErrorLevel.Level1, exr2.StackTrace);
-                    AppInfo info2 = AppInfo.GetInstance();
-                    info2.Update(exr2.ToString());
-                    Api.ErrorInfo(common.Cid, info2.ToString());
+                    common.writeLog(common.ErrorLevel.Level1, ex.Message);
+                    common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
+                    AppInfo info = AppInfo.GetInstance();
+                    info.Update(ex.ToString());
+                    Api.ErrorInfo(common.Cid, info.ToString());
                 }
 
                 // A missing card stops the update with E008 before anything is erased.
@@ -2420,11 +2418,6 @@ namespace mapUpdate
                     }   
                     
                     string selectedCMU = frmPrev.selectedCmuDisp;
-                    string updateMapVerYear = frmPrev.getUpdateMapVersionYear();
- 
-                    string xmlPath = "GEN[@model='7.0']/CMU[@range='" + selectedCMU +
-                       "']/YEAR[@yyyy='" + updateMapVerYear + "']";
-                    XmlNode mapNode = doc.DocumentElement.SelectSingleNode(xmlPath);
 
                     string mapSize = MapInfoXml.getMapNode7G(doc,
                                     selectedCMU,
@@ -2519,8 +2512,8 @@ namespace mapUpdate
             common.writeLog(common.ErrorLevel.Level3, "SDデータ削除7G");
             // XML file names may use either separator.
             char[] splitChar = new char[] { '/', '\\' };
-            Dictionary<string, object> checkSumList = new Dictionary<string, object>();
-            string relativePath = null;
+            Dictionary<string, object> rootPaths = new Dictionary<string, object>();
+            string cardPath = null;
             try
             {
                 XmlDocument doc = common.MiXml;
@@ -2529,7 +2522,6 @@ namespace mapUpdate
                     doc = common.KMiXml;
                 }
                 string selectedCMU = frmPrev.selectedCmuDisp;
-                string updateMapVerYear = frmPrev.getUpdateMapVersionYear();
 
                 XmlNode mapNode = MapInfoXml.getMapNode7G(doc,
                                 selectedCMU,
@@ -2542,9 +2534,9 @@ namespace mapUpdate
                     // and "MAP\B.DAT" both give "MAP". The dictionary serves as a set of these
                     // names.
                     string rootpath = mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText.Split(splitChar)[0];
-                    if (!checkSumList.ContainsKey(rootpath))
+                    if (!rootPaths.ContainsKey(rootpath))
                     {
-                        checkSumList.Add(rootpath, null);
+                        rootPaths.Add(rootpath, null);
                     }
                 }
 
@@ -2556,28 +2548,27 @@ namespace mapUpdate
                 for (int cnt = 0; cnt < mapsChecksums.Count; cnt++)
                 {
                     string rootpath = mapsChecksums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText.Split(splitChar)[0];
-                    if (!checkSumList.ContainsKey(rootpath))
+                    if (!rootPaths.ContainsKey(rootpath))
                     {
-                        checkSumList.Add(rootpath, null);
+                        rootPaths.Add(rootpath, null);
                     }
 
                 }
-                var keys = checkSumList.Keys;
-                foreach (var key in keys)
+                foreach (var key in rootPaths.Keys)
                 {
-                    relativePath = common.SdDrive + key;
+                    cardPath = common.SdDrive + key;
                     // Entries not present on the card are skipped.
-                    if (!File.Exists(relativePath) && !Directory.Exists(relativePath))
+                    if (!File.Exists(cardPath) && !Directory.Exists(cardPath))
                     {
 
                     }
-                    else if ((File.GetAttributes(relativePath) & FileAttributes.Directory) == FileAttributes.Directory)
+                    else if ((File.GetAttributes(cardPath) & FileAttributes.Directory) == FileAttributes.Directory)
                     {
                         int cnt = 0;
-                        List<string> list = FileUtil.GetAllFilesInfo(relativePath, ref cnt, FileUtil.ListCountMax, false);
+                        List<string> list = FileUtil.GetAllFilesInfo(cardPath, ref cnt, FileUtil.ListCountMax, false);
                         foreach (string filename in list)
                         {
-                            string[] file = filename.Split('\t');
+                            string[] file = filename.Split(FileUtil.Delimiter);
                             // A file that cannot be deleted is logged and left in place, and
                             // deletion carries on with the next one.
                             try
@@ -2594,21 +2585,21 @@ namespace mapUpdate
                             }
                             catch (Exception)
                             {
-                                common.writeLog(common.ErrorLevel.Level3, "ファイル削除エラー:" + relativePath);
+                                common.writeLog(common.ErrorLevel.Level3, "ファイル削除エラー:" + cardPath);
                             }
                         }
-                        FileUtil.DeleteEmptyFolder(relativePath);
+                        FileUtil.DeleteEmptyFolder(cardPath);
 
                     }
                     else
                     {
                         try
                         {
-                            File.Delete(relativePath);
+                            File.Delete(cardPath);
                         }
                         catch (Exception)
                         {
-                            common.writeLog(common.ErrorLevel.Level3, "ファイル削除エラー:" + relativePath);
+                            common.writeLog(common.ErrorLevel.Level3, "ファイル削除エラー:" + cardPath);
                         }
                     }
                 }
@@ -2717,7 +2708,7 @@ namespace mapUpdate
                     common.writeLog(common.ErrorLevel.Level3,
                         "地図データ更新開始：" + pUpdateFilenames[cnt]);
                     // The source may still carry '/' from the XML name.
-                    string pUpdateFilename =
+                    string srcFile =
                         pUpdateFilenames[cnt].Replace('/', '\\');
                     string destDir = Path.GetDirectoryName(destFile);
                     if (!Directory.Exists(destDir))
@@ -2725,7 +2716,7 @@ namespace mapUpdate
                         Directory.CreateDirectory(destDir);
                     }
                     win32Api.ResultStatus ret =
-                        win32.CopyStart(pUpdateFilename, destFile, true);
+                        win32.CopyStart(srcFile, destFile, true);
 
                     common.writeLog(common.ErrorLevel.Level3,
                         "地図データ更新終了：" + pUpdateFilenames[cnt]);
@@ -2745,7 +2736,7 @@ namespace mapUpdate
                         {
                             AppInfo info = AppInfo.GetInstance();
                             info.Update();
-                            info.SetAddInfo("Copy Error: src[" + pUpdateFilename + "],dst[" + destFile + "]");
+                            info.SetAddInfo("Copy Error: src[" + srcFile + "],dst[" + destFile + "]");
                             Api.ErrorInfo(common.Cid, info.ToString());
                             Invoke(setErrorDialogDelegate, "E007");
                         }
@@ -2753,7 +2744,7 @@ namespace mapUpdate
                         {
                             AppInfo info = AppInfo.GetInstance();
                             info.Update();
-                            info.SetAddInfo("Copy Error SD not exists: src[" + pUpdateFilename + "],dst[" + destFile + "]");
+                            info.SetAddInfo("Copy Error SD not exists: src[" + srcFile + "],dst[" + destFile + "]");
                             Api.ErrorInfo(common.Cid, info.ToString());
                             Invoke(setErrorDialogDelegate, "E008");
                         }
@@ -3067,7 +3058,7 @@ namespace mapUpdate
                 string xmlPath = "CMU[@range='" + selectedCMU +
                     "']/YEAR[@yyyy='" + updateMapVerYear + "']";
                 XmlNodeList checkSums = null;
-                XmlNodeList rccCheckSums = null;
+                XmlNodeList allCheckSums = null;
                 // XML names use '/', while card-relative names use '\'.
                 pFilename = pFilename.Replace("\\", "/");
 
@@ -3076,7 +3067,7 @@ namespace mapUpdate
                     checkSums = MapInfoXml.getMapNode7G(common.MiXml,
                                 selectedCMU,
                                 frmPrev.getUpdateMapVersion()).SelectNodes(common.TAG_CHECK_SUM[common.TagIndex]);
-                    rccCheckSums = MapInfoXml.getALLMapNode7G(common.MiXml,
+                    allCheckSums = MapInfoXml.getALLMapNode7G(common.MiXml,
                                 selectedCMU,
                                 frmPrev.getUpdateMapAllVersion()).SelectNodes(common.TAG_CHECK_SUM[common.TagIndex]);
 
@@ -3089,7 +3080,7 @@ namespace mapUpdate
                 }
                 List<string> checkSumValue = new List<string>();
                 // The first match in the update node wins. The ALL node is searched only on 7G;
-                // otherwise rccCheckSums stays null. Names compare case-sensitively.
+                // otherwise allCheckSums stays null. Names compare case-sensitively.
                 for (int cnt = 0; cnt < checkSums.Count; cnt++)
                 {
                     if (checkSums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText == pFilename)
@@ -3129,18 +3120,18 @@ namespace mapUpdate
                         return checkSumValue;
                     }
                 }
-                for (int cnt = 0; rccCheckSums != null && cnt < rccCheckSums.Count; cnt++)
+                for (int cnt = 0; allCheckSums != null && cnt < allCheckSums.Count; cnt++)
                 {
-                    if (rccCheckSums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText == pFilename)
+                    if (allCheckSums[cnt].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText == pFilename)
                     {
                         string value =
-                            rccCheckSums[cnt].SelectSingleNode(common.TAG_CHECK_SUM_VALUE[common.TagIndex]).InnerText;
+                            allCheckSums[cnt].SelectSingleNode(common.TAG_CHECK_SUM_VALUE[common.TagIndex]).InnerText;
                         common.writeLog(common.ErrorLevel.Level1,
                             "Filename:" + pFilename +
                             "\tCHECK_SUM_VALUE:" + value.ToUpper());
                         checkSumValue.Add(value.ToUpper());
 
-                        XmlNode alternateValue = rccCheckSums[cnt].SelectSingleNode(common.TAG_ALTERNATE_CHECK_SUM_VALUE[common.TagIndex]);
+                        XmlNode alternateValue = allCheckSums[cnt].SelectSingleNode(common.TAG_ALTERNATE_CHECK_SUM_VALUE[common.TagIndex]);
                         if (alternateValue != null)
                         {
                             string[] alternateStringList = alternateValue.InnerText.Trim().Split('@');
