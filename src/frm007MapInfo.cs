@@ -527,10 +527,10 @@ namespace mapUpdate
         {
             // Shell media events and WM_DEVICECHANGE both lead to sdCK. base.WndProc still
             // receives every message.
-            switch ((win32Api.WM)(uint)m.Msg)
+            switch ((win32Api.WM)m.Msg)
             {
                 case win32Api.WM.WM_SHNOTIFY:
-                    switch ((win32Api.SHCNE)(uint)(int)m.LParam)
+                    switch ((win32Api.SHCNE)(int)m.LParam)
                     {
                         case win32Api.SHCNE.SHCNE_MEDIAINSERTED:
                         case win32Api.SHCNE.SHCNE_MEDIAREMOVED:
@@ -592,8 +592,6 @@ namespace mapUpdate
                     return;
                 }
 
-                common._progState progState;
-
                 //DBと地図バージョンが異なる場合、地図バージョンが古い方を使用。
                 if (String.IsNullOrEmpty(currentMapVersion))
                 {
@@ -648,7 +646,7 @@ namespace mapUpdate
                 this.firstRegistYear = userInfo.firstRegistYear;
 
                 //進捗確認
-                progState = this.confProgState();
+                common._progState progState = this.confProgState();
                 // For Update and ExtractRe, confProgState has already run backupConf. That shows
                 // its own data and may leave this screen, so the map lookup is skipped.
                 if (progState != common._progState.Update && progState != common._progState.ExtractRe)
@@ -987,20 +985,19 @@ namespace mapUpdate
 
             // 情報取得地図バージョンリスト作成
             string selCmu = null;
-            string latestYearMonth = null;
-            string wkCurrent = null;
-            string wkCurrentAll = null;
-            string wkLatest = null;
+            string wkCurrentMapNo = null;
+            string wkCurrentAllVer = null;
+            string wkCurrentAllMapNo = null;
             // Reset to null so two cases can be told apart. getCmuVersionList7G sets string.Empty
             // when the SD has a version that no XML entry matches. null means the SD gave no
             // version at all.
             currentAllMapVersionYear = null;    // 現行地図年度
             currentMapVersionYear = null;       // 現行地図年月
 
-            getCmuVersionList7G(currentMapVersion, ref selCmu, ref currentMapVersionYear, ref currentMapVersionMonth, ref wkCurrent, ref wkCurrentAll, ref currentAllMapVersionYear, ref wkLatest);
+            getCmuVersionList7G(currentMapVersion, ref selCmu, ref currentMapVersionYear, ref currentMapVersionMonth, ref wkCurrentMapNo, ref wkCurrentAllVer, ref currentAllMapVersionYear, ref wkCurrentAllMapNo);
 
             // 更新対象地図情報取得
-            latestYearMonth = getUpdateMapVersion7G(selCmu, updateLimitYear, updateLimitMonth, updateLimitDate,
+            string latestYearMonth = getUpdateMapVersion7G(selCmu, updateLimitYear, updateLimitMonth, updateLimitDate,
                 ref updateMapVersionYear, ref updateMapVersionMonth, ref updateMapVersionNo,
                 out updateMapAllVersion, out updateMapAllVersionYear);
 
@@ -1214,10 +1211,10 @@ namespace mapUpdate
         private common._progState confProgState()
         {
             //進捗確認
-            string progMapVersion = "";
+            string stateCode = "";
             string saveDir = "";
 
-            common._progState progState = common.getProgState(ref progMapVersion, ref saveDir);
+            common._progState progState = common.getProgState(ref stateCode, ref saveDir);
 
             // Only the first call after construction acts on Backup, Download and Extract by
             // showing the resume dialog. Later calls react only to Update and ExtractRe and
@@ -1228,7 +1225,7 @@ namespace mapUpdate
                 this.isFirstCall = false;
 
                 // T-1544_007画面でmapフォルダが見つからない、フリーズ通知対策
-                if (progMapVersion.Length > 0)
+                if (stateCode.Length > 0)
                 {
                     string tempCidDir = this.getTempCidDir(saveDir);
                     // A missing CID temp folder is treated as NoData, so no resume is offered.
@@ -1695,12 +1692,12 @@ namespace mapUpdate
                             int latestVersion = latestAllYear * 100 + latestAllMonth;
 
                             // 地図バージョンYEAR
-                            int AllMapVersionYear;
-                            int.TryParse(currentAllMapVersionYear, out AllMapVersionYear);
+                            int currentAllMapYear;
+                            int.TryParse(currentAllMapVersionYear, out currentAllMapYear);
 
                             // 地図MAP_VERSION_ALLに格納されている年度
-                            int currentMapVersionAllYear;
-                            int.TryParse(updateMapAllVersionYear, out currentMapVersionAllYear);
+                            int latestAllMapYear;
+                            int.TryParse(updateMapAllVersionYear, out latestAllMapYear);
                             #endregion
 
                             // No diff has been applied on the SD yet. The baseline becomes the
@@ -1709,7 +1706,7 @@ namespace mapUpdate
                             if (diffCurrentVersion == 0)
                             {
                                 // 差分情報が付いていない場合
-                                if (currentVersion < latestVersion || AllMapVersionYear < currentMapVersionAllYear)
+                                if (currentVersion < latestVersion || currentAllMapYear < latestAllMapYear)
                                 {
                                     diffCurrentVersion = latestVersion;
                                 }
@@ -1728,13 +1725,13 @@ namespace mapUpdate
                             if (latestVersion < diffVersion && diffCurrentVersion < diffVersion)
                             {
                                 common.writeLog(common.ErrorLevel.Level3, string.Format("差分ZIP更新：現{0}、差{1}、更{2}、配差{3}", currentVersion, diffCurrentVersion, latestVersion, diffVersion));
-                                if (currentVersion >= latestVersion && AllMapVersionYear >= currentMapVersionAllYear)
+                                if (currentVersion >= latestVersion && currentAllMapYear >= latestAllMapYear)
                                 {
                                     // 最新地図で、MAP_VERSION_ALLの年度が最新なら、差分ファイルのみダウンロード可能
 
                                     common.ShouldUpdateOnlyDiff = true;
                                     common.writeLog(common.ErrorLevel.Level3,
-                                        string.Format("差分ZIPのみ更新：{0}->{1}、{2}->{3}", currentMapVersionAllYear, updateMapAllVersionYear, currentVersion, latestVersion));
+                                        string.Format("差分ZIPのみ更新：{0}->{1}、{2}->{3}", latestAllMapYear, updateMapAllVersionYear, currentVersion, latestVersion));
                                 }
                             }
                             return retVal;
@@ -2275,11 +2272,11 @@ namespace mapUpdate
             try
             {
                 common.writeLog(common.ErrorLevel.Level3, "一時ファイル保存先取得");
-                String rtnTmpDir = "";
+                String rtnState = "";
                 String rtncid = "";
                 // The second output is the save folder; here it lands in rtncid. Empty means there
                 // is no interrupted data.
-                common.getProgState(ref rtnTmpDir, ref rtncid);
+                common.getProgState(ref rtnState, ref rtncid);
                 if (rtncid == "")
                 {
                     common.writeLog(common.ErrorLevel.Level3, "中断データなし");
@@ -2535,9 +2532,9 @@ namespace mapUpdate
 
             dlg2Buttons dlg2;
 
-            string updmapver = "";
+            string stateCode = "";
             string saveDir = "";
-            common.getProgState(ref updmapver, ref saveDir);
+            common.getProgState(ref stateCode, ref saveDir);
             string tempPath = getTempCidDir(saveDir);
 
             // The backup lives in <cid folder>\<update version>\<current version>, and extracted
@@ -2898,7 +2895,7 @@ namespace mapUpdate
                             dlZipTotalSize = difflDlZipTotalSize;
                             // F1 rounds anything under 0.05 to "0.0". The shown size is raised to
                             // 0.1 so the dialog never offers a zero-sized download.
-                            if (((float)dlZipTotalSize).ToString("F1").Equals("0.0"))
+                            if (dlZipTotalSize.ToString("F1").Equals("0.0"))
                             {
                                 dlZipTotalSize = 0.1f;
                             }
@@ -2958,19 +2955,19 @@ namespace mapUpdate
             }
 
             string rtnTmpDir = "";
-            string rtncid = "";
-            // Here the first output goes to rtncid and the second, the save folder, to rtnTmpDir.
-            common.getProgState(ref rtncid, ref rtnTmpDir);
+            string rtnState = "";
+            // Here the first output goes to rtnState and the second, the save folder, to rtnTmpDir.
+            common.getProgState(ref rtnState, ref rtnTmpDir);
 
-            string pTempPath = this.getTempCidDir(rtnTmpDir);
+            string tempCidDir = this.getTempCidDir(rtnTmpDir);
 
             // Progress that points at a vanished folder is discarded.
             if (rtnTmpDir != string.Empty)
             {
-                if (!System.IO.Directory.Exists(pTempPath))
+                if (!System.IO.Directory.Exists(tempCidDir))
                 {
                     rtnTmpDir = "";
-                    rtncid = "";
+                    rtnState = "";
                     progFile.deleteState(common.Cid);
                 }
             }
@@ -3086,17 +3083,17 @@ namespace mapUpdate
                     if (common.ShouldUpdateOnlyDiff)
                     {
                         dlg2Buttons dlg2 = new dlg2Buttons(messages.getMsg("W001_2"), "再更新(全て)", "中断", "差分のみダウンロード", "020");
-                        DialogResult diffRaealse = dlg2.ShowDialog();
+                        DialogResult diffRes = dlg2.ShowDialog();
                         dlg2.Close();
                         // Yes starts a full update from the target version, Retry a diff-only
                         // update, and anything else cancels.
-                        if (diffRaealse == DialogResult.Yes)
+                        if (diffRes == DialogResult.Yes)
                         {
                             // 全データ更新
                             latestDiffMapVer = updateMapVersion;
                             return false;
                         }
-                        else if (diffRaealse == DialogResult.Retry)
+                        else if (diffRes == DialogResult.Retry)
                         {
                             // 差分のみ更新
                             common.SelectedUpdateOnlyDiff = true;
@@ -3203,8 +3200,8 @@ namespace mapUpdate
         /// </summary>
         private bool updateStartNotify()
         {
-            string pMapShapeIdx = "";
-            string rtn = common.getCmuVersionName(selectedCmuDisp, out pMapShapeIdx);
+            string mapShapeIdx = "";
+            string rtn = common.getCmuVersionName(selectedCmuDisp, out mapShapeIdx);
 
             if (rtn != "0")
             {
@@ -3233,7 +3230,7 @@ namespace mapUpdate
                 cidHash = common.Cid;
             }
 
-            rtn = Api.StartDataUpdate(cidHash, currentMapVersion, pMapShapeIdx);
+            rtn = Api.StartDataUpdate(cidHash, currentMapVersion, mapShapeIdx);
             if (rtn != "0")
             {
                 common.serverErrorProc(rtn, "007", false);
@@ -3480,8 +3477,7 @@ namespace mapUpdate
                                 FileShare.Read))
                         using (StreamReader sr = new StreamReader(fs))
                         {
-                            string verlist = sr.ReadToEnd();
-                            fileContent = verlist;
+                            fileContent = sr.ReadToEnd();
 
                         }
                     }
@@ -3660,16 +3656,15 @@ namespace mapUpdate
                 else
                 {
                     // リストの数だけループ
-                    int ddmm = 0;
                     // The MONTH with the highest numeric mm is chosen first, then its MAP with the
                     // highest numeric no.
-                    ddmm = Int32.Parse(monthNodeList[0].Attributes["mm"].Value);
+                    int maxMonth = Int32.Parse(monthNodeList[0].Attributes["mm"].Value);
                     for (int i = 1; i < monthNodeList.Count; i++)
                     {
-                        int chkddmm = Int32.Parse(monthNodeList[i].Attributes["mm"].Value);
-                        if (ddmm < chkddmm)
+                        int chkMonth = Int32.Parse(monthNodeList[i].Attributes["mm"].Value);
+                        if (maxMonth < chkMonth)
                         {
-                            ddmm = chkddmm;
+                            maxMonth = chkMonth;
                             maxIndex = i;
                         }
                     }
@@ -3686,10 +3681,10 @@ namespace mapUpdate
                 int maxno = Int32.Parse(mapNodeList[0].Attributes["no"].Value);
                 for (int i = 1; i < mapNodeList.Count; i++)
                 {
-                    int chkMapVersion = Int32.Parse(mapNodeList[i].Attributes["no"].Value);
-                    if (chkMapVersion > maxno)
+                    int chkNo = Int32.Parse(mapNodeList[i].Attributes["no"].Value);
+                    if (chkNo > maxno)
                     {
-                        maxno = chkMapVersion;
+                        maxno = chkNo;
                         maxIndex = i;
                     }
                 }
@@ -4278,22 +4273,22 @@ namespace mapUpdate
             // 2^30 = 6979321856 and "500M" becomes 524288000. A value without a unit gives 0.
             if (pValue.IndexOf("G") > 0)
             {
-                float getDouble = float.Parse(pValue.Substring(0, pValue.IndexOf("G")));
+                float unitValue = float.Parse(pValue.Substring(0, pValue.IndexOf("G")));
 
-                rByte = (long)(getDouble * (1 << 30));
+                rByte = (long)(unitValue * (1 << 30));
                 // Giga
             }
             else if (pValue.IndexOf("M") > 0)
             {
-                float getDouble = float.Parse(pValue.Substring(0, pValue.IndexOf("M")));
+                float unitValue = float.Parse(pValue.Substring(0, pValue.IndexOf("M")));
 
-                rByte = (long)(getDouble * (1 << 20));
+                rByte = (long)(unitValue * (1 << 20));
                 // 2^20　(1024の2乗)
             }
             else if (pValue.IndexOf("K") > 0)
             {
-                float getDouble = float.Parse(pValue.Substring(0, pValue.IndexOf("K")));
-                rByte = (long)(getDouble * (1 << 10));
+                float unitValue = float.Parse(pValue.Substring(0, pValue.IndexOf("K")));
+                rByte = (long)(unitValue * (1 << 10));
                 // Kilo
             }
             // 単位がない場合は0を返す。
@@ -4309,8 +4304,7 @@ namespace mapUpdate
             get
             {
                 //閉じるボタンを無効にする
-                CreateParams cp;
-                cp = base.CreateParams;
+                CreateParams cp = base.CreateParams;
                 // OR keeps the base class styles. 0x200 is CS_NOCLOSE, which disables the window's
                 // close command.
                 cp.ClassStyle = cp.ClassStyle | 0x200;
@@ -4370,11 +4364,11 @@ namespace mapUpdate
                     string fileName = nodeList[i].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText;
                     // Sizes must fit a uint. For example, an ALTERNATE_SIZE of "100@200" allows
                     // 100 and 200 besides the base size; entries that do not parse are ignored.
-                    long attr = (long)uint.Parse(nodeList[i].SelectSingleNode(common.TAG_SIZE[common.TagIndex]).InnerText);
-                    common.writeLog(common.ErrorLevel.Level1, "Filename:" + fileName + "\tSIZE:" + attr);
+                    long baseSize = uint.Parse(nodeList[i].SelectSingleNode(common.TAG_SIZE[common.TagIndex]).InnerText);
+                    common.writeLog(common.ErrorLevel.Level1, "Filename:" + fileName + "\tSIZE:" + baseSize);
 
                     List<long> sizeList = new List<long>();
-                    sizeList.Add(attr);
+                    sizeList.Add(baseSize);
 
                     // 代替サイズがあれば追加する
                     XmlNode hokaNode = nodeList[i].SelectSingleNode(common.TAG_ALTERNATE_SIZE[common.TagIndex]);
@@ -4389,7 +4383,7 @@ namespace mapUpdate
                             if (chk)
                             {
                                 common.writeLog(common.ErrorLevel.Level3, "Filename:" + fileName + "\tALTERNATE_SIZE:" + altSize);
-                                sizeList.Add((long)altSize);
+                                sizeList.Add(altSize);
                             }
                         }
                     }
@@ -4436,7 +4430,6 @@ namespace mapUpdate
                         // The VERLIST text is matched verbatim against MAP_VERSION_ALL, including
                         // any trailing line break.
                         path = "GEN[@model='7.0']/CMU/YEAR/MAP/MAP_VERSION_ALL[text()='" + mapVersion[1] + "']/..";
-                        string pathyyymm = "GEN[@model='7.0']/CMU/YEAR/MAP/MAP_VERSION_ALL[text()='" + mapVersion[1] + "']/../..";
                     }
 
                     XmlNode dNow = xmldoc.DocumentElement.SelectSingleNode(path);
@@ -4449,12 +4442,12 @@ namespace mapUpdate
                         string fileName = nodeList[j].SelectSingleNode(common.TAG_FILE_NAME[common.TagIndex]).InnerText;
 
                         // サイズ取得
-                        long attr = (long)uint.Parse(nodeList[j].SelectSingleNode(common.TAG_SIZE[common.TagIndex]).InnerText);
-                        common.writeLog(common.ErrorLevel.Level1, "Filename:" + fileName + "\tSIZE:" + attr);
+                        long baseSize = uint.Parse(nodeList[j].SelectSingleNode(common.TAG_SIZE[common.TagIndex]).InnerText);
+                        common.writeLog(common.ErrorLevel.Level1, "Filename:" + fileName + "\tSIZE:" + baseSize);
 
                         // 代替サイズがあれば追加する
                         List<long> sizeList = new List<long>();
-                        sizeList.Add(attr);
+                        sizeList.Add(baseSize);
                         XmlNode hokaNode = nodeList[j].SelectSingleNode(common.TAG_ALTERNATE_SIZE[common.TagIndex]);
                         if (hokaNode != null)
                         {
@@ -4466,7 +4459,7 @@ namespace mapUpdate
                                 if (chk)
                                 {
                                     common.writeLog(common.ErrorLevel.Level3, "Filename:" + fileName + "\tALTERNATE_SIZE:" + altSize);
-                                    sizeList.Add((long)altSize);
+                                    sizeList.Add(altSize);
                                 }
                             }
                         }
