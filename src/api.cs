@@ -438,7 +438,7 @@ namespace mapUpdate
             // Maps a drive letter to a 1-based drive number, 'A' or 'a' to 1 through 'Z' or 'z' to
             // 26. A char above 96 is treated as lower case and anything else as upper case, so 'c'
             // (99) and 'C' (67) both become 3.
-            uint driveno = (uint)pDriveLetter;
+            uint driveno = pDriveLetter;
             if (driveno > 96)
                 driveno -= 96;
             else
@@ -458,7 +458,7 @@ namespace mapUpdate
 
             // A return value of 1 is the only success. Any other value leaves pCid untouched and
             // returns false.
-            if (1 == RdCIDinfoW.RdCIDinfo((uint)driveno, buf, pSheetsCnt, pRealName))
+            if (1 == RdCIDinfoW.RdCIDinfo(driveno, buf, pSheetsCnt, pRealName))
             {
                 // pCid must already hold at least 16 bytes. Array.Copy throws on a shorter or null
                 // array, and this method has no try block to catch it.
@@ -529,11 +529,11 @@ namespace mapUpdate
 
                 mapUpdate.Json.ErrorInfoRequest infoRequest =
                     new mapUpdate.Json.ErrorInfoRequest(info, cid, "0", senderType.ToString());
-                string param = JsonConvert.SerializeObject(infoRequest);
+                string json = JsonConvert.SerializeObject(infoRequest);
 
                 // The server's answer is not inspected. This call is fire-and-forget, so a failed
                 // send never reaches the caller.
-                string strResult = common.PostRequest(common.URL_ERROR_INFO, param, headerList);
+                string strResult = common.PostRequest(common.URL_ERROR_INFO, json, headerList);
                 return;
             }
             catch (Exception e)

@@ -682,13 +682,13 @@ namespace mapUpdate
         /// <summary>
         /// 進捗状態取得（現在の Cid の記録を読む）
         /// </summary>
-        /// <param name="first">記録された状態（記録なしは ""）</param>
+        /// <param name="recordedState">記録された状態（記録なしは ""）</param>
         /// <param name="saveDir">記録された一時ファイル保存先（記録なしは ""）</param>
         /// <returns>進捗状態</returns>
-        public static _progState getProgState(ref string first, ref string saveDir)
+        public static _progState getProgState(ref string recordedState, ref string saveDir)
         {
             writeLog(ErrorLevel.Level3, "進捗状態取得");
-            first = "";
+            recordedState = "";
             saveDir = "";
             try
             {
@@ -705,11 +705,11 @@ namespace mapUpdate
                     writeLog(ErrorLevel.Level3, "進捗記録なし");
                     return _progState.NoData;
                 }
-                first = state ?? "";
+                recordedState = state ?? "";
                 saveDir = tempFolder ?? "";
-                writeLog(ErrorLevel.Level3, "進捗状態:" + first + " 保存先:" + saveDir);
+                writeLog(ErrorLevel.Level3, "進捗状態:" + recordedState + " 保存先:" + saveDir);
 
-                switch (first)
+                switch (recordedState)
                 {
                     case "0":
                         return _progState.Backup;
@@ -724,8 +724,8 @@ namespace mapUpdate
                         // 書き換え・検証中はどちらも更新中
                         return _progState.Update;
                     default:
-                        writeLog(ErrorLevel.Level1, "不明な進捗状態:" + first);
-                        first = "";
+                        writeLog(ErrorLevel.Level1, "不明な進捗状態:" + recordedState);
+                        recordedState = "";
                         saveDir = "";
                         return _progState.NoData;
                 }
@@ -735,7 +735,7 @@ namespace mapUpdate
                 Trace = e.StackTrace;
                 writeLog(ErrorLevel.Level1, e.Message);
                 writeLog(ErrorLevel.Level1, e.StackTrace);
-                first = "";
+                recordedState = "";
                 saveDir = "";
                 return _progState.NoData;
             }

@@ -83,9 +83,9 @@ namespace mapUpdate
         /// 準備済みドライブのCIDを読み、地図SDが1枚の場合にSD情報を設定する
         /// </summary>
         /// <param name="screenId">画面ID</param>
-        /// <param name="flag">true：エラーダイアログを表示する　false：表示しない</param>
+        /// <param name="showDialog">true：エラーダイアログを表示する　false：表示しない</param>
         /// <returns>"0"：1枚　"E002"：なし　"E003"：複数　"E999"：例外</returns>
-        public static string sdInsertCK(string screenId, bool flag)
+        public static string sdInsertCK(string screenId, bool showDialog)
         {
             writeLog(ErrorLevel.Level3, "SD挿入チェック");
             string rtn = "0";
@@ -177,7 +177,7 @@ namespace mapUpdate
                 Is7G = false;
                 Is7GK = false;
 
-                if (flag)
+                if (showDialog)
                 {
                     dlg1Buttons dlg = new dlg1Buttons(messages.getMsg(rtn), screenId);
                     dlg.ShowDialog();
