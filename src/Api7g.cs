@@ -286,14 +286,14 @@ namespace mapUpdate
             {
                 List<KeyValuePair<string, string>> headValue = new List<KeyValuePair<string, string>>();
                 headValue.Add(new KeyValuePair<string, string>("stage", stage));
-                var resultStringMap = common.GetResponseString(common.URL_SV_STAT, headValue);
+                var resultStringStat = common.GetResponseString(common.URL_SV_STAT, headValue);
                 //接続エラー時
-                if (resultStringMap == "E001" || (resultStringMap == "E019") || resultStringMap == "E999")
+                if (resultStringStat == "E001" || (resultStringStat == "E019") || resultStringStat == "E999")
                 {
-                    return resultStringMap;
+                    return resultStringStat;
                 }
 
-                var statResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<Json.StatResponse>(resultStringMap);
+                var statResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<Json.StatResponse>(resultStringStat);
                 var resultCD = "0";
 
                 if (statResponse != null)

@@ -106,18 +106,18 @@ namespace mapUpdate
             }
             if (pParam != null)
             {
-                var paramString = new StringBuilder();
-                paramString.Append(pUrl);
-                paramString.Append("?");
+                var urlBuilder = new StringBuilder();
+                urlBuilder.Append(pUrl);
+                urlBuilder.Append("?");
                 for (int i = 0; i < pParam.Count; i++)
                 {
                     if (i > 0)
                     {
-                        paramString.Append("&");
+                        urlBuilder.Append("&");
                     }
-                    paramString.Append(pParam[i].Key).Append("=").Append(pParam[i].Value);
+                    urlBuilder.Append(pParam[i].Key).Append("=").Append(pParam[i].Value);
                 }
-                pUrl = paramString.ToString();
+                pUrl = urlBuilder.ToString();
             }
             common.writeLog(common.ErrorLevel.Level3, "URL:" + pUrl);
 
@@ -215,9 +215,9 @@ namespace mapUpdate
             using (var outStream = new MemoryStream()) {
                 // leaveOpen is true so that Close flushes the final compressed block without
                 // disposing outStream. Length is only complete after that Close.
-                var deflate = new System.IO.Compression.GZipStream(outStream, System.IO.Compression.CompressionMode.Compress, true);
-                deflate.Write(buffer, 0, buffer.Length);
-                deflate.Close();
+                var gzip = new System.IO.Compression.GZipStream(outStream, System.IO.Compression.CompressionMode.Compress, true);
+                gzip.Write(buffer, 0, buffer.Length);
+                gzip.Close();
                 outStream.Seek(0, SeekOrigin.Begin);
 
                 // ContentLength must equal the bytes actually written. For example, a 200-byte

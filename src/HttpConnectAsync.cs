@@ -20,7 +20,7 @@ namespace mapUpdate
         private event DlProgressChangedEventHandler dlProgressChanged;
         private event DlCompletedEventHandler dlCompleted;
         private string filePath;
-        private FileStream requestData;
+        private FileStream fileStream;
         private byte[] buf;
         private HttpWebRequest webReq = null;
         private Stream st = null;
@@ -176,17 +176,17 @@ namespace mapUpdate
         {
             try
             {
-                HttpWebRequest wr = (HttpWebRequest)ar.AsyncState;
-                HttpWebResponse ws = (HttpWebResponse)wr.EndGetResponse(ar);
-                Stream fs = st = ws.GetResponseStream();
-                requestData = new FileStream(filePath,
+                HttpWebRequest httpReq = (HttpWebRequest)ar.AsyncState;
+                HttpWebResponse httpRes = (HttpWebResponse)httpReq.EndGetResponse(ar);
+                Stream resStream = st = httpRes.GetResponseStream();
+                fileStream = new FileStream(filePath,
                     FileMode.Create, FileAccess.Write);
                 buf = new byte[65536];  //collect size for some little size file
-                IAsyncResult iasyR = fs.BeginRead(buf, 0, buf.Length,
-                     new AsyncCallback(ReadCallback), fs);
+                IAsyncResult readResult = resStream.BeginRead(buf, 0, buf.Length,
+                     new AsyncCallback(ReadCallback), resStream);
 
                 //Timeout
-                ThreadPool.RegisterWaitForSingleObject(iasyR.AsyncWaitHandle, (state, timeout) =>
+                ThreadPool.RegisterWaitForSingleObject(readResult.AsyncWaitHandle, (state, timeout) =>
                 {
                     if (timeout)
                     {
@@ -290,15 +290,15 @@ namespace mapUpdate
                 //非同期読み込みからストリームを取得
                 st = (Stream)ar.AsyncState;
 
-                int ret = st.EndRead(ar);
-                if (ret > 0)
+                int readSize = st.EndRead(ar);
+                if (readSize > 0)
                 {
-                    requestData.Write(buf, 0, ret);
-                    CancelEventArgs ex = new CancelEventArgs();
-                    dlProgressChanged(this, ex);
+                    fileStream.Write(buf, 0, readSize);
+                    CancelEventArgs cancelArgs = new CancelEventArgs();
+                    dlProgressChanged(this, cancelArgs);
                     // A handler that sets Cancel aborts the request, and no further read is
                     // chained from here.
-                    if (ex.Cancel == true)
+                    if (cancelArgs.Cancel == true)
                     {
                         if (webReq != null)
                         {
@@ -308,10 +308,10 @@ namespace mapUpdate
                     }
                     // Each new read gets its own 300-second guard, so the limit applies per chunk
                     // rather than to the whole download.
-                    IAsyncResult iasyR = st.BeginRead(buf, 0, buf.Length,
+                    IAsyncResult readResult = st.BeginRead(buf, 0, buf.Length,
                        new AsyncCallback(ReadCallback), st);
                     //Timeout
-                    ThreadPool.RegisterWaitForSingleObject(iasyR.AsyncWaitHandle, (state, timeout) =>
+                    ThreadPool.RegisterWaitForSingleObject(readResult.AsyncWaitHandle, (state, timeout) =>
                     {
                         if (timeout)
                         {
@@ -416,10 +416,10 @@ namespace mapUpdate
                 st.Close();
                 st = null;
             }
-            if (requestData != null)
+            if (fileStream != null)
             {
-                requestData.Close();
-                requestData = null;
+                fileStream.Close();
+                fileStream = null;
             }
             if (webReq != null)
                 webReq = null;
