@@ -47,7 +47,7 @@ namespace mapUpdate.ErrorInfo
         private FileListInfo sdInfoCurrent = new FileListInfo();
 
         // 保持するファイルリストの最大数
-        private static int getFileListMax = 2000;
+        private static int fileListMax = 2000;
 
         private AppInfo()
         {
@@ -94,10 +94,10 @@ namespace mapUpdate.ErrorInfo
             {
                 try
                 {
-                    int tempDirCount = 0;
+                    int tempFileCount = 0;
                     // Temp and app folders allow twice the SD limit, 2000 * 2 = 4000 entries,
-                    // while SD lists stop at getFileListMax (2000).
-                    tempInfo.FileList = FileUtil.GetAllFilesInfo(tempInfo.FilePath, ref tempDirCount, getFileListMax * 2, true);
+                    // while SD lists stop at fileListMax (2000).
+                    tempInfo.FileList = FileUtil.GetAllFilesInfo(tempInfo.FilePath, ref tempFileCount, fileListMax * 2, true);
                 }
                 catch (Exception e)
                 {
@@ -114,8 +114,8 @@ namespace mapUpdate.ErrorInfo
             {
                 try
                 {
-                    int appDirCount = 0;
-                    appInfo.FileList = FileUtil.GetAllFilesInfo(appInfo.FilePath, ref appDirCount, getFileListMax * 2, true);
+                    int appFileCount = 0;
+                    appInfo.FileList = FileUtil.GetAllFilesInfo(appInfo.FilePath, ref appFileCount, fileListMax * 2, true);
                 }
                 catch (Exception e)
                 {
@@ -135,11 +135,11 @@ namespace mapUpdate.ErrorInfo
             {
                 try
                 {
-                    int sdDirCount = 0;
+                    int sdFileCount = 0;
                     // The DriveInfo is built before the listing. If GetAllFilesInfo throws, the SD
                     // drive details are still kept and reported.
                     sdDriveInfo = new DriveInfo(sdInfoCurrent.FilePath);
-                    sdInfoCurrent.FileList = FileUtil.GetAllFilesInfo(sdInfoCurrent.FilePath, ref sdDirCount, getFileListMax, true);
+                    sdInfoCurrent.FileList = FileUtil.GetAllFilesInfo(sdInfoCurrent.FilePath, ref sdFileCount, fileListMax, true);
                 }
                 catch (Exception e)
                 {
@@ -253,9 +253,9 @@ namespace mapUpdate.ErrorInfo
             {
                 try
                 {
-                    int sdDirCount = 0;
+                    int sdFileCount = 0;
                     // SD step lists use the same 2000-entry cap as the current SD list.
-                    info.FileList = FileUtil.GetAllFilesInfo(info.FilePath, ref sdDirCount, getFileListMax, true);
+                    info.FileList = FileUtil.GetAllFilesInfo(info.FilePath, ref sdFileCount, fileListMax, true);
                 }
                 catch (Exception e)
                 {
